@@ -626,6 +626,9 @@ namespace MuLauncher.Core
             cfg.BannerUrl             = i.Get("Banner", "Url", cfg.BannerUrl);
             cfg.BannerCaption         = i.Get("Banner", "Caption", cfg.BannerCaption);
 
+            // Radio
+            cfg.RadioStations         = i.Get("Radio", "Stations", cfg.RadioStations).Trim();
+
             // Nav
             foreach (var kv in i.Items("Nav"))
             {
@@ -1178,6 +1181,9 @@ namespace MuLauncher.Core
         public string BannerImage   = "skin/support.png";
         public string BannerUrl     = "https://galvivan.example/support";
         public string BannerCaption = "";
+
+        // Radio Record station prefixes offered, in this order; empty offers every station.
+        public string RadioStations = "";
 
         public System.Collections.Generic.List<NavItem> Nav = new System.Collections.Generic.List<NavItem>();
         public System.Collections.Generic.List<ServerEntry> Servers = new System.Collections.Generic.List<ServerEntry>();

@@ -152,6 +152,12 @@ namespace MuLauncher.Core
                 { "slot_running", "Running" }, { "slot_ready", "Ready" }, { "slot_show", "Show" },
                 { "slot_start", "Start" }, { "slot_name", "Slot name" }, { "players_online", "Players: {0}" },
                 { "embed_too_big", "Resolution {0} does not fit next to the client list — choose a smaller one in settings" },
+                { "mode_question", "HOW DO YOU WANT TO PLAY?" }, { "mode_play", "Play" }, { "mode_last", "Last choice" },
+                { "mode_multi", "Multi" }, { "mode_multi_hint", "Several game clients side by side in one window" },
+                { "mode_single", "Single" }, { "mode_single_hint", "One game client, the classic way" },
+                { "radio_loading", "Loading stations…" }, { "radio_choose", "Choose a station" }, { "radio_off", "Radio is off" },
+                { "radio_connecting", "Connecting…" }, { "radio_no_list", "The station list is unavailable." },
+                { "radio_failed", "The stream stopped — try again." }, { "radio_no_player", "No player for the radio: Windows Media Player is missing." },
             };
         }
 
@@ -234,6 +240,12 @@ namespace MuLauncher.Core
                 { "slot_running", "В игре" }, { "slot_ready", "Готов" }, { "slot_show", "Показать" },
                 { "slot_start", "Запустить" }, { "slot_name", "Название слота" }, { "players_online", "Игроков: {0}" },
                 { "embed_too_big", "Разрешение {0} не помещается рядом со списком клиентов — выберите меньше в настройках" },
+                { "mode_question", "КАК БУДЕТЕ ИГРАТЬ?" }, { "mode_play", "Играть" }, { "mode_last", "Прошлый выбор" },
+                { "mode_multi", "Мульти" }, { "mode_multi_hint", "Несколько клиентов игры рядом в одном окне" },
+                { "mode_single", "Один клиент" }, { "mode_single_hint", "Один клиент игры, как обычно" },
+                { "radio_loading", "Загрузка станций…" }, { "radio_choose", "Выберите станцию" }, { "radio_off", "Радио выключено" },
+                { "radio_connecting", "Подключение…" }, { "radio_no_list", "Список станций недоступен." },
+                { "radio_failed", "Поток оборвался — попробуйте ещё раз." }, { "radio_no_player", "Нет проигрывателя для радио: не найден Windows Media Player." },
             };
         }
     }
