@@ -32,7 +32,7 @@ namespace MuLauncher.UI
         private ClientSlotsPanel _slots;
         private GameTopBar _top;
         private Panel _host;
-        private SettingsOverlay _settings;
+        private readonly SettingsOverlay _settings;
         private RadioRecord _radio;
         private Updater _updater;
         private Manifest _manifest;
@@ -92,6 +92,10 @@ namespace MuLauncher.UI
             _bottom.CmbServer.SelectedItem = cfg.CurrentServer;
             _bottom.CmbServer.SelectedIndexChanged += (s, e) => ServerPicked();
             _bottom.ShowServer = cfg.Servers.Count > 1;
+            _settings = new SettingsOverlay(cfg) { Bounds = ClientRectangle, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+            _settings.LanguageChanged += ApplyLanguage;
+            _settings.RepairRequested += () => RunUpdate(true, true);
+            Controls.Add(_settings);
             _radio = new RadioRecord(cfg);
             _art.Radio = _radio;
             ShowStatus(LauncherState.Checking, "checking");
@@ -260,23 +264,15 @@ namespace MuLauncher.UI
             catch (Exception e) { Log.Warn("браузер не открыл " + url + ": " + e.Message); }
         }
 
+        /// <summary>Карточка настроек поверх окна; подложка — снимок того, что она закрывает.</summary>
         public void OpenSettingsWindow()
         {
-            if (_settings != null) return;
+            if (_settings.Visible) return;
             var shot = new Bitmap(Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height));
             try { DrawToBitmap(shot, new Rectangle(Point.Empty, ClientSize)); } catch (Exception e) { Log.Warn("подложка настроек: " + e.Message); }
-            _settings = new SettingsOverlay(_cfg) { Backdrop = shot };
-            _settings.SetBounds(0, 0, ClientSize.Width, ClientSize.Height);
-            _settings.Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right | AnchorStyles.Bottom;
-            _settings.Closed += () =>
-            {
-                var s = _settings; _settings = null;
-                Controls.Remove(s); s.Dispose(); shot.Dispose();
-            };
-            _settings.LanguageChanged += ApplyLanguage;
-            _settings.RepairRequested += () => RunUpdate(true, true);
-            Controls.Add(_settings);
-            _settings.BringToFront();
+            if (_settings.Backdrop != null) _settings.Backdrop.Dispose();
+            _settings.Backdrop = shot;
+            _settings.Open();
         }
 
         private void LanguagePicked()

@@ -224,7 +224,9 @@ def connect_server(c, addr):
             ver = plain[40:56].split(b"\0")[0].decode("ascii", "replace")
             log("connectserver.log", "%s beat hwid=%s launcher=%s players=%d %s" % (
                 time.strftime("%H:%M:%S"), hwid, ver, plain[56] | plain[57] << 8, "accepted" if ok else "refused"))
-        except (EOFError, OSError) as e:
+        except EOFError:
+            pass  # a bare connect: the launcher's server status probe
+        except OSError as e:
             log("connectserver.log", "connection from %s dropped: %s" % (addr[0], e))
 
 
