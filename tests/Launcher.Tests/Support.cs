@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.IO;
 using MuLauncher.Core;
@@ -35,6 +36,32 @@ namespace Launcher.Tests
             cfg.ClientLanguages.Add(new ClientLang { Name = "English", Code = "Eng" });
             cfg.CheckOnStart = false;
             return cfg;
+        }
+    }
+}
+
+namespace Launcher.Tests
+{
+    /// <summary>The stand-in game (stubs/game) installed in a client folder, and what it wrote when started.</summary>
+    static class GameInstall
+    {
+        public static string Exe(Config cfg) { return Path.Combine(cfg.ClientDir, "Data", "Bin", "Win64", "GalviVan.exe"); }
+
+        public static void Into(Config cfg, string liveIni = "")
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Exe(cfg)));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GalviVan.exe"), Exe(cfg), true);
+            Directory.CreateDirectory(cfg.ResourceDir);
+            File.WriteAllText(Path.Combine(cfg.ResourceDir, "live.ini"), liveIni);
+        }
+
+        /// <summary>The record the stand-in game writes at start, once it is there.</summary>
+        public static string Record(Config cfg, int seconds = 30)
+        {
+            string f = Path.Combine(Path.GetDirectoryName(Exe(cfg)), "GalviVan.run.txt");
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; System.Threading.Thread.Sleep(100))
+                if (File.Exists(f)) { try { string s = File.ReadAllText(f); File.Delete(f); return s; } catch (IOException) { } }
+            throw new TimeoutException("the stand-in game wrote no record");
         }
     }
 }
