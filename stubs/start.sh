@@ -52,7 +52,7 @@ echo "client text $(date +%s)" > "$run/serve/client/Data/Notes.txt"
 echo '[{"id":1,"prefix":"rock","title":"Rock"},{"id":2,"prefix":"club","title":"Club"},{"id":3,"prefix":"chill","title":"Chill"},{"id":4,"prefix":"jazz","title":"Jazz"}]' > "$run/serve/stations.json"
 
 pkill -f "stubs/servers/servers.py" 2>/dev/null || true
-[ "$(id -u)" = 0 ] && bash stubs/setup.sh "$run/stand-in"
+[ "$(id -u)" = 0 ] && bash stubs/setup.sh
 python3 stubs/servers/servers.py --root "$run/stand-in" --client "$run/serve/client" --skin "$run/serve/skin" \
   --stations "$run/serve/stations.json" --discord-count 42 --key "$run/Data/launcher/launcher.key" \
   --http-port 8080 --https-port 443 --cs-port 44405 --discord-socket /tmp/CoreFxPipe_discord-ipc-0 \

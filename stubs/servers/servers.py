@@ -14,7 +14,7 @@ Everything served is computed from the folders and files it is given, never cann
     logged to <root>/connectserver.log;
   * the Discord client's IPC socket: handshake -> READY, SET_ACTIVITY frames logged to
     <root>/discord.jsonl.
-HTTPS (for the fixed host names, pointed at 127.0.0.1 by setup.sh) uses <root>/cert.pem.
+HTTPS (for the fixed host names, pointed at 127.0.0.1 by setup.sh) uses <cert-dir>/cert.pem.
 """
 import argparse, base64, gzip, hashlib, hmac, http.server, json, os, secrets, socket, socketserver
 import ssl, struct, subprocess, sys, threading, time
@@ -45,7 +45,8 @@ def ensure_key():
 
 
 def ensure_cert():
-    cert, key = os.path.join(A.root, "cert.pem"), os.path.join(A.root, "cert-key.pem")
+    os.makedirs(A.cert_dir, exist_ok=True)
+    cert, key = os.path.join(A.cert_dir, "cert.pem"), os.path.join(A.cert_dir, "cert-key.pem")
     if not os.path.exists(cert):
         san = ",".join("DNS:" + h for h in A.hosts) + ",IP:127.0.0.1"
         openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", key, "-out", cert, "-days", "825",
@@ -281,6 +282,7 @@ def main():
     p.add_argument("--cs-port", type=int, default=0, help="ConnectServer port on 127.0.0.1")
     p.add_argument("--discord-socket", default="", help="e.g. /tmp/CoreFxPipe_discord-ipc-0")
     p.add_argument("--base", default="", help="address the manifest names for files (default: the plain port)")
+    p.add_argument("--cert-dir", default="/var/tmp/mulauncher-stand-in", help="the HTTPS certificate that setup.sh trusts")
     p.add_argument("--cert-only", action="store_true", help="make the HTTPS certificate and exit (setup.sh)")
     p.add_argument("--hosts", default="www.patch.galvivan.example,launcher.example,www.radiorecord.ru,galvivan.example")
     A = p.parse_args()
