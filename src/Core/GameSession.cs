@@ -56,7 +56,7 @@ namespace MuLauncher.Core
             }
         }
 
-        /// <summary>Закрывает все клиенты: сначала окно, потом принудительно.</summary>
+        /// <summary>Закрывает все клиенты: сначала окно, потом принудительно. Из списка их убирает DropExited.</summary>
         public void CloseAll()
         {
             foreach (var c in Clients)
@@ -67,7 +67,6 @@ namespace MuLauncher.Core
                 }
                 catch (Exception e) { Log.Warn("клиент " + c.Number + " не закрыт: " + e.Message); }
             }
-            DropExited();
         }
     }
 }

@@ -104,7 +104,7 @@ namespace MuLauncher.UI
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            if (PreviewMode) { ShowStatus(LauncherState.Ready, "ready"); return; }
+            if (PreviewMode) { SetLayout(_cfg.MultiMode); ShowStatus(LauncherState.Ready, "ready"); return; }
             PlatformServices.Current.SelfUpdate.CleanupLeftovers(_cfg);
             SkinCache.Changed += SkinChanged;
             SkinCache.Start(_cfg);

@@ -1,6 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows.Forms;
 using MuLauncher.Core;
 using MuLauncher.UI;
@@ -8,28 +15,282 @@ using Xunit;
 
 namespace Launcher.Tests
 {
+    /// <summary>The window as the program builds it, driven through its own handlers.</summary>
     public class MainFormTests
     {
-        internal static void Pump(int ms)
+        const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+
+        internal static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
+        internal static void Set(object o, string field, object v) { o.GetType().GetField(field, Any).SetValue(o, v); }
+        internal static object Call(object o, string method, params object[] args) { return o.GetType().GetMethod(method, Any).Invoke(o, args); }
+
+        /// <summary>Runs the UI until done() or the time is up.</summary>
+        internal static void Pump(Func<bool> done, int seconds = 20)
         {
-            var until = DateTime.UtcNow.AddMilliseconds(ms);
-            while (DateTime.UtcNow < until) { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+            for (var until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until && !done(); )
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Closes every modal dialog the window opens, remembering its title.</summary>
+        sealed class DialogCloser : IDisposable
+        {
+            public readonly List<string> Seen = new List<string>();
+            readonly Timer _t = new Timer { Interval = 100 };
+            public DialogCloser(Form main)
+            {
+                _t.Tick += (s, e) =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        if (f != main && f.Modal) { Seen.Add(f.Text); f.DialogResult = DialogResult.Cancel; f.Close(); }
+                };
+                _t.Start();
+            }
+            public void Dispose() { _t.Stop(); _t.Dispose(); }
+        }
+
+        static MainForm Open(Config cfg, bool preview = false)
+        {
+            var form = new MainForm(cfg) { PreviewMode = preview };
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        static string Status(MainForm f) { return Get<string>(f, "_statusKey"); }
+
+        // ---------------------------------------------------------------- the window and the update check
+
+        [Fact]
+        public void TheWindowRunsTheUpdateCheckAndPlacesTheFiles()
+        {
+            byte[] body = Encoding.UTF8.GetBytes("patched");
+            using (var srv = new TestServer())
+            {
+                var cfg = UpdaterTests.Publish(srv, "{\"version\":\"3\",\"files\":[{\"path\":\"Data/new.txt\",\"size\":7,\"sha256\":\"" + Hashing.BytesSha256(body) + "\"}]}");
+                srv.Files["files/Data/new.txt"] = body;
+                GameInstall.Into(cfg);
+                cfg.CheckOnStart = true;
+                using (var form = Open(cfg))
+                {
+                    Pump(() => Status(form) == "done");
+                    Assert.Equal("done", Status(form));
+                    Assert.Equal(body, File.ReadAllBytes(Path.Combine(cfg.ClientDir, "Data", "new.txt")));
+                    Assert.Equal(LauncherState.Ready, Get<LauncherState>(form, "_state"));
+                }
+            }
         }
 
         [Fact]
-        public void SettingsOpenFromTheWindowAndSavingWritesUserIniAndTheGame()
+        public void AnUnreachableUpdateServerLeavesTheGameStartable()
         {
             var cfg = Support.Config();
-            using (var form = new MainForm(cfg) { PreviewMode = true })
+            GameInstall.Into(cfg);
+            cfg.ManifestUrl = "http://127.0.0.1:" + StandIn.FreePort() + "/manifest.win64.json";
+            cfg.CheckOnStart = true;
+            using (var form = Open(cfg))
             {
-                form.Show();
-                Pump(200);
+                Pump(() => Status(form) == "no_manifest", 40);
+                Assert.Equal("no_manifest", Status(form));
+                Assert.True(Get<BottomBar>(form, "_bottom").BtnStart.Enabled);
+            }
+        }
+
+        // ---------------------------------------------------------------- the game start and the watch
+
+        [Fact]
+        public void ABlockingFindRefusesTheStart()
+        {
+            var cfg = Support.Config();
+            GameInstall.Into(cfg);
+            var m = new Manifest();
+            m.BlockProcesses.Add("sleep");
+            using (var sleep = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            using (var form = Open(cfg))
+            using (var closer = new DialogCloser(form))
+            {
+                Set(form, "_manifest", m);
+                Call(form, "StartClicked");
+                Pump(() => closer.Seen.Count > 0);
+                sleep.Kill();
+                Assert.Equal(new[] { Lang.T("ac_title") }, closer.Seen.ToArray());
+                Assert.Equal(0, Get<GameSession>(form, "_session").Clients.Count);
+                Assert.Equal("ac_title", Status(form));
+            }
+        }
+
+        [Fact]
+        public void TheWatchClosesTheGameCountsAStrikeAndReportsIt()
+        {
+            byte[] key;
+            var cfg = AntiCheatTests.Keyed(out key);
+            GameInstall.Into(cfg);
+            Strikes.Reset(cfg);
+            cfg.AfterStart = "stay";
+            using (var srv = new TestServer())
+            using (var form = Open(cfg))
+            using (var closer = new DialogCloser(form))
+            {
+                cfg.ReportUrl = srv.Base + "api/report";
+                var m = new Manifest();
+                Set(form, "_manifest", m);
+                Call(form, "StartClicked");
+                var session = Get<GameSession>(form, "_session");
+                Pump(() => session.AliveCount == 1);
+                Assert.Equal("playing", Status(form));
+                GameInstall.Record(cfg);
+
+                using (var sleep = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+                {
+                    m.BlockProcesses.Add("sleep");
+                    form.Watch();
+                    sleep.Kill();
+                }
+                Assert.Equal(0, session.AliveCount);
+                Assert.Equal(1, Strikes.Get(cfg));
+                Pump(() => srv.Posts.Any(x => x.Item1 == "api/report") && closer.Seen.Count > 0);
+                var post = srv.Posts.Single(x => x.Item1 == "api/report");
+                using (var h = new HMACSHA256(key))
+                    Assert.Equal(Convert.ToBase64String(h.ComputeHash(Encoding.UTF8.GetBytes(post.Item2))), post.Item3["X-Signature"]);
+                Assert.Contains("\"blocked\":true", post.Item2);
+                Assert.Equal(new[] { Lang.T("ac_title") }, closer.Seen.ToArray());
+                Pump(() => Status(form) == "ready", 5);
+                Assert.Equal("ready", Status(form));
+                Strikes.Reset(cfg);
+            }
+        }
+
+        // ---------------------------------------------------------------- multi-client mode
+
+        [Fact]
+        public void MultiModeStartsClientsIntoSlotsAndFreesASlotWhenItsClientExits()
+        {
+            var cfg = Support.Config();
+            GameInstall.Into(cfg);
+            cfg.Servers[0].Mode = "multi";
+            using (var form = Open(cfg))
+            {
+                var session = Get<GameSession>(form, "_session");
+                var slots = Get<ClientSlotsPanel>(form, "_slots");
+                Assert.True(slots.Visible);
+                Call(form, "StartClient", 1);
+                Pump(() => session.AliveCount == 1);
+                string host = Get<Panel>(form, "_host").Handle.ToInt64().ToString();
+                Assert.Contains("args: -parentHWND " + host + " delayed", GameInstall.Record(cfg));
+                Call(form, "StartClient", 2);
+                Pump(() => session.AliveCount == 2);
+                GameInstall.Record(cfg);
+                Assert.Equal(new[] { 1, 2 }, session.Clients.Select(c => c.Number).ToArray());
+
+                session.ByNumber(1).Process.Kill();
+                Pump(() => session.Clients.Count == 1, 10);
+                Assert.Null(session.ByNumber(1));
+                Assert.NotNull(session.ByNumber(2));
+                session.ByNumber(2).Process.Kill();
+                Pump(() => session.Clients.Count == 0, 10);
+            }
+        }
+
+        // ---------------------------------------------------------------- settings, language, servers
+
+        [Fact]
+        public void SavingTheSettingsWritesUserIniAndTheGamesSettingsAndReloadsTheLanguage()
+        {
+            var cfg = Support.Config();
+            cfg.GameConfigFile = "Data/Game.ini"; cfg.GameConfigSection = "Game"; cfg.RegGraphics = "Graphics"; cfg.RegWindowMode = "WindowMode";
+            cfg.Resolutions = new List<string> { "1280x768", "1366x768" };
+            using (var form = Open(cfg))
+            {
                 form.OpenSettingsWindow();
-                Pump(200);
                 var overlay = form.Controls.OfType<SettingsOverlay>().Single();
                 Assert.True(overlay.Visible);
-                Assert.Equal(form.ClientSize, overlay.Size);
+                Get<FlatCombo>(overlay, "_res").SelectedItem = "1366x768";
+                Get<FlatCombo>(overlay, "_gfx").SelectedItem = "Low";
+                Get<FlatCheck>(overlay, "_windowed").SetChecked(false);
+                Get<FlatCombo>(overlay, "_lang").SelectedItem = "Russian";
+                Call(overlay, "Close", true);
+
+                var user = Ini.Load(Path.Combine(cfg.DataDir, "user.ini"));
+                Assert.Equal("1366x768", user.Get("Game", "Resolution", ""));
+                Assert.Equal("Low", user.Get("Game", "Graphics", ""));
+                Assert.Equal("ru", user.Get("Launcher", "Language", ""));
+                var game = Ini.Load(Path.Combine(cfg.ClientDir, "Data", "Game.ini"));
+                Assert.Equal("Low", game.Get("Game", "Graphics", ""));
+                Assert.Equal("0", game.Get("Game", "WindowMode", ""));
+                Assert.Equal("ru", Lang.Code);
+                Assert.Equal("Играть", Get<BottomBar>(form, "_bottom").BtnStart.Text);
+                Assert.False(overlay.Visible);
             }
+            Lang.Use("en", cfg.ResourceDir);
+        }
+
+        [Fact]
+        public void AServerOfTheOtherModeIsRefusedWhileAClientRuns()
+        {
+            var cfg = Support.Config();
+            GameInstall.Into(cfg);
+            cfg.Servers.Add(new ServerEntry { Name = "Multi", Host = "127.0.0.1", Port = 1, Args = "", Mode = "multi" });
+            using (var form = Open(cfg, preview: true))     // no mode choice: this test picks through the server list
+            {
+                var session = Get<GameSession>(form, "_session");
+                var client = session.Start(cfg, 1, IntPtr.Zero);
+                GameInstall.Record(cfg);
+                var combo = Get<BottomBar>(form, "_bottom").CmbServer;
+                combo.SelectedIndex = 1;
+                Assert.Equal("mode_locked", Status(form));
+                Assert.Equal("Original", cfg.CurrentServer.Name);
+                Assert.Equal(0, combo.SelectedIndex);
+                client.Process.Kill();
+                client.Process.WaitForExit(5000);
+                Call(form, "ReapClients");
+                combo.SelectedIndex = 1;
+                Assert.Equal("Multi", cfg.CurrentServer.Name);
+                Assert.True(Get<ClientSlotsPanel>(form, "_slots").Visible);
+            }
+        }
+
+        // ---------------------------------------------------------------- Discord and the server status
+
+        [Fact]
+        public void DiscordShowsTheRunningGameAndClearsItWhenTheGameCloses()
+        {
+            string prefix = "mul-test-" + Guid.NewGuid().ToString("N").Substring(0, 6) + "-";
+            var cfg = Support.Config();
+            GameInstall.Into(cfg);
+            cfg.DiscordAppId = "4242";
+            cfg.DiscordShowServer = true;
+            using (var srv = new StandIn("--discord-socket /tmp/CoreFxPipe_" + prefix + "0"))
+            {
+                DiscordPresence.PipePrefix = prefix;
+                var session = new GameSession();
+                var c = session.Start(cfg, 1, IntPtr.Zero);
+                GameInstall.Record(cfg);
+                DiscordPresence.Report(cfg, session);
+                string log = srv.Log("discord.jsonl", "SET_ACTIVITY");
+                Assert.Contains("\"client_id\": \"4242\"", log);
+                Assert.Contains("\"pid\": " + c.Process.Id + ", \"activity\"", log);
+                Assert.Contains("Original", log);
+                c.Process.Kill();
+                c.Process.WaitForExit(5000);
+                session.DropExited();
+                System.Threading.Thread.Sleep(1100);
+                DiscordPresence.Report(cfg, session);
+                Assert.Contains("{\"pid\": " + c.Process.Id + "}", srv.Log("discord.jsonl", "{\"pid\": " + c.Process.Id + "}"));
+                DiscordPresence.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void TheServerStatusProbeReadsOnlineAndOffline()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            Assert.True(MainForm.ServerOnline("127.0.0.1", port));
+            l.Stop();
+            Assert.False(MainForm.ServerOnline("127.0.0.1", port));
         }
     }
 }
