@@ -125,7 +125,7 @@ namespace MuLauncher
             MuLauncher.Core.Log.Error("необработанное исключение", ex ?? new System.Exception("unknown"));
             System.Windows.Forms.MessageBox.Show(
                 "Произошла ошибка:\n" + (ex != null ? ex.Message : "неизвестная") +
-                "\n\nПодробности в .launcher\\launcher.log",
+                "\n\nПодробности в Data\\launcher\\cache\\launcher.log",
                 cfg != null ? cfg.Title : "MU Launcher", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
         }
     }

@@ -43,6 +43,7 @@ namespace MuLauncher.UI
         private object[] _statusArgs = new object[0];
         private string _onlineHint = "";
         private bool _multi;
+        private int _updating;
         private bool _closing;
         private System.Windows.Forms.Timer _second;
         private System.Threading.Timer _poll;
@@ -127,8 +128,8 @@ namespace MuLauncher.UI
             _state = state; _statusKey = key; _statusArgs = args;
             _bottom.SetStatus(Lang.T(key, args), state == LauncherState.Updating ? "" : _onlineHint);
             _bottom.BtnStart.Text = Lang.T(state == LauncherState.NeedUpdate ? "update"
-                : state == LauncherState.NeedClient ? "download_client"
-                : state == LauncherState.NotInstalled || state == LauncherState.Error ? "retry" : "start");
+                : state == LauncherState.NeedClient || state == LauncherState.NotInstalled ? "download_client"
+                : state == LauncherState.Error ? "retry" : "start");
             _bottom.BtnStart.Enabled = state != LauncherState.Checking && state != LauncherState.Updating
                 && !(state == LauncherState.Playing && !_multi);
             if (_top != null) { _top.Status = ActiveStatus(); _top.Invalidate(); }
@@ -154,7 +155,7 @@ namespace MuLauncher.UI
         /// <summary>Манифест, план и (с AutoDownload или по кнопке) загрузка — в рабочем потоке.</summary>
         private void RunUpdate(bool apply, bool fullHash = false)
         {
-            if (_state == LauncherState.Checking && _plan != null) return;
+            if (Interlocked.Exchange(ref _updating, 1) != 0) return;
             ShowStatus(LauncherState.Checking, "checking");
             var ct = _cts.Token;
             Task.Run(() =>
@@ -191,6 +192,7 @@ namespace MuLauncher.UI
                     if (ex.InnerException is FileNotFoundException) ShowStatus(LauncherState.Error, "server_missing", ex.Message);
                     else ShowStatus(LauncherState.Error, "error", ex.Message);
                 }
+                finally { Interlocked.Exchange(ref _updating, 0); }
             });
         }
 
@@ -226,8 +228,8 @@ namespace MuLauncher.UI
             switch (_state)
             {
                 case LauncherState.NeedUpdate: RunUpdate(true); break;
-                case LauncherState.NeedClient: OpenUrl(_cfg.FullClientUrl); break;
-                case LauncherState.NotInstalled:
+                case LauncherState.NeedClient:
+                case LauncherState.NotInstalled: OpenUrl(_cfg.FullClientUrl); break;
                 case LauncherState.Error: RunUpdate(false); break;
                 case LauncherState.Ready:
                 case LauncherState.Playing:
