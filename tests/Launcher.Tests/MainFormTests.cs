@@ -264,9 +264,11 @@ namespace Launcher.Tests
             using (var srv = new StandIn("--discord-socket /tmp/CoreFxPipe_" + prefix + "0"))
             {
                 DiscordPresence.PipePrefix = prefix;
+                DiscordPresence.RetryMs = 200;          // earlier windows found no Discord and wait to retry
                 var session = new GameSession();
                 var c = session.Start(cfg, 1, IntPtr.Zero);
                 GameInstall.Record(cfg);
+                System.Threading.Thread.Sleep(1100);    // Report speaks at most once a second
                 DiscordPresence.Report(cfg, session);
                 string log = srv.Log("discord.jsonl", "SET_ACTIVITY");
                 Assert.Contains("\"client_id\": \"4242\"", log);
