@@ -2,7 +2,8 @@
 # Starts the launcher on this machine (Linux, Mono) with the stand-ins of stubs/: builds the
 # launcher, the Windows-host stand-in and the stand-in game, lays out a run folder (./run, outside
 # git) and starts the stand-in servers, then the launcher under Xvfb (or on $DISPLAY when set).
-# MULTI=1 adds a multi-client server to live.ini. Extra arguments go to the launcher.
+# MULTI=1 adds a multi-client server to live.ini, BLOCK=name a process the anti-cheat blocks,
+# STRIKES_TO_BAN=n the violations before the ban. Extra arguments go to the launcher.
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 run=${RUN_DIR:-$top/run}
@@ -20,6 +21,7 @@ cat > "$run/Data/launcher/live.ini" <<INI
 ReportUrl=https://galvivan.example/api/report
 AliveUrl=https://galvivan.example/api/alive
 BlockProcesses=${BLOCK:-}
+StrikesToBan=${STRIKES_TO_BAN:-3}
 [Discord]
 AppId=100000000000000001
 Invite=https://galvivan.example/discord
@@ -53,10 +55,14 @@ echo '[{"id":1,"prefix":"rock","title":"Rock"},{"id":2,"prefix":"club","title":"
 
 pkill -f "stubs/servers/servers.py" 2>/dev/null || true
 [ "$(id -u)" = 0 ] && bash stubs/setup.sh
+key="$run/Data/launcher/launcher.key"
 python3 stubs/servers/servers.py --root "$run/stand-in" --client "$run/serve/client" --skin "$run/serve/skin" \
-  --stations "$run/serve/stations.json" --discord-count 42 --key "$run/Data/launcher/launcher.key" \
-  --http-port 8080 --https-port 443 --cs-port 44405 --discord-socket /tmp/CoreFxPipe_discord-ipc-0 \
+  --stations "$run/serve/stations.json" --discord-count 42 --key "$key" \
+  --http-port 8080 --https-port 443 --discord-socket /tmp/CoreFxPipe_discord-ipc-0 \
   --base https://www.patch.galvivan.example/ --block "${BLOCK:-}" --delete "Data/Old.dat" > "$run/stand-in/servers.out" 2>&1 &
+# the ConnectServer on its own, so that it can be stopped alone: pkill -f "cs-port 44405"
+python3 stubs/servers/servers.py --root "$run/stand-in" --key "$key" --http-port 0 --cs-port 44405 \
+  > "$run/stand-in/connectserver.out" 2>&1 &
 sleep 2
 cd "$run"
 export MONO_IOMAP=all

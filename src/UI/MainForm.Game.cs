@@ -206,7 +206,7 @@ namespace MuLauncher.UI
             string request = Unlock.RequestCode(_cfg);
             using (var f = DarkDialog(Lang.T("ac_banned"), 480, 330))
             {
-                var hint = new Label { Text = Lang.T("ac_banned_hint", request) + "\n\n" + Lang.T("ac_unlock_hint"), Bounds = new Rectangle(16, 14, 448, 110), ForeColor = Color.FromArgb(215, 219, 230) };
+                var hint = new Label { Text = Lang.T("ac_banned") + "\n" + Lang.T("ac_banned_hint", request) + "\n\n" + Lang.T("ac_unlock_hint"), Bounds = new Rectangle(16, 14, 448, 110), ForeColor = Color.FromArgb(215, 219, 230) };
                 var code = new RoundedText { Bounds = new Rectangle(16, 160, 448, 30) };
                 var result = new Label { Bounds = new Rectangle(16, 196, 448, 40), ForeColor = Color.FromArgb(206, 62, 62) };
                 var copy = DialogButton(Lang.T("ac_copy"), new Rectangle(16, 270, 110, 34), DialogResult.None);
@@ -429,13 +429,12 @@ namespace MuLauncher.UI
                 }
                 var blocking = AntiCheat.Blocking(probs).Where(p => _struck.Add(p.Type + ":" + p.What)).ToList();
                 if (blocking.Count == 0) return;
-                string what = AntiCheat.Describe(blocking);
+                string what = string.Join("; ", blocking.Select(p => p.What + (string.IsNullOrEmpty(p.Details) ? "" : " (" + p.Details + ")")));
                 bool kill = _cfg.WatchAction == "kill";
-                Log.Warn("надзор: " + what.Replace(Environment.NewLine, " "));
                 if (kill) _session.CloseAll();
                 int strikes = Strikes.Add(_cfg, what);
                 CheatReport.Send(_cfg, what, strikes, kill);
-                string text = Lang.T(kill ? "ac_killed" : "ac_warned") + "\n\n" + what + "\n\n"
+                string text = Lang.T(kill ? "ac_killed" : "ac_warned") + "\n\n" + AntiCheat.Describe(blocking) + "\n\n"
                     + (_cfg.StrikesToBan > 0 && strikes >= _cfg.StrikesToBan ? Lang.T("ac_banned")
                        : _cfg.StrikesToBan > 0 ? Lang.T("ac_strike", strikes, _cfg.StrikesToBan) : "");
                 if (_closing || !IsHandleCreated) return;

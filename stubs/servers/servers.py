@@ -277,7 +277,7 @@ def main():
     p.add_argument("--stations", default="", help="JSON list of {id, prefix, title}")
     p.add_argument("--discord-count", type=int, default=0)
     p.add_argument("--key", default="", help="the launcher key file (base64)")
-    p.add_argument("--http-port", type=int, default=8080)
+    p.add_argument("--http-port", type=int, default=8080, help="0: no HTTP (e.g. a ConnectServer alone)")
     p.add_argument("--https-port", type=int, default=0)
     p.add_argument("--cs-port", type=int, default=0, help="ConnectServer port on 127.0.0.1")
     p.add_argument("--discord-socket", default="", help="e.g. /tmp/CoreFxPipe_discord-ipc-0")
@@ -293,10 +293,11 @@ def main():
         return
     A.keybytes = base64.b64decode(open(A.key).read().strip()) if A.key else b""
     A.base = A.base or "http://127.0.0.1:%d/" % A.http_port
-    A.signkey, xml = ensure_key()
-    print("manifest public key:", xml, flush=True)
+    if A.http_port:
+        A.signkey, xml = ensure_key()
+        print("manifest public key:", xml, flush=True)
 
-    servers = [Threaded(("127.0.0.1", A.http_port), Http)]
+    servers = [Threaded(("127.0.0.1", A.http_port), Http)] if A.http_port else []
     if A.https_port:
         cert, key = ensure_cert()
         s = Threaded(("127.0.0.1", A.https_port), Http)
