@@ -33,11 +33,11 @@ namespace MuLauncher.UI
         private GameTopBar _top;
         private Panel _host;
         private readonly SettingsOverlay _settings;
-        private RadioRecord _radio;
-        private Updater _updater;
+        private readonly RadioRecord _radio;
+        private readonly Updater _updater;
         private Manifest _manifest;
         private UpdatePlan _plan;
-        private CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
         private LauncherState _state = LauncherState.Checking;
         private string _statusKey = "checking";
         private object[] _statusArgs = new object[0];
@@ -67,6 +67,7 @@ namespace MuLauncher.UI
             BackColor = cfg.ColSidebar;
             DoubleBuffered = true;
             _updater = new Updater(cfg);
+            _updater.Report += OnProgress;
 
             _sidebar = new Sidebar(cfg) { Dock = DockStyle.Left, Width = SidebarWidth };
             _art = new ArtPanel(cfg) { Dock = DockStyle.Fill };
@@ -162,8 +163,6 @@ namespace MuLauncher.UI
             {
                 try
                 {
-                    _updater.Report -= OnProgress;
-                    _updater.Report += OnProgress;
                     _manifest = _updater.FetchManifest(ct);
                     var su = PlatformServices.Current.SelfUpdate;
                     if (_cfg.SelfUpdate && su.IsUpdateAvailable(_manifest))
