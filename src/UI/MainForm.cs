@@ -41,7 +41,6 @@ namespace MuLauncher.UI
         private LauncherState _state = LauncherState.Checking;
         private string _statusKey = "checking";
         private object[] _statusArgs = new object[0];
-        private string _onlineHint = "";
         private bool _multi;
         private int _updating;
         private bool _closing;
@@ -127,7 +126,9 @@ namespace MuLauncher.UI
         {
             if (InvokeRequired) { BeginInvoke(new Action(() => ShowStatus(state, key, args))); return; }
             _state = state; _statusKey = key; _statusArgs = args;
-            _bottom.SetStatus(Lang.T(key, args), state == LauncherState.Updating ? "" : _onlineHint);
+            // подсказка — доступность сервера из последнего опроса (OnlineState 0 — ещё не опрошен)
+            string online = _bottom.OnlineState == 0 ? "" : Lang.T(_bottom.OnlineState == 1 ? "online" : "offline");
+            _bottom.SetStatus(Lang.T(key, args), state == LauncherState.Updating ? "" : online);
             _bottom.BtnStart.Text = Lang.T(state == LauncherState.NeedUpdate ? "update"
                 : state == LauncherState.NeedClient || state == LauncherState.NotInstalled ? "download_client"
                 : state == LauncherState.Error ? "retry" : "start");
@@ -143,9 +144,10 @@ namespace MuLauncher.UI
             {
                 _bottom.BarTotal.Value = p.Total;
                 _bottom.BarFile.Value = p.Current;
+                string eta = Fmt.Eta(p.TotalBytes - p.DoneBytes, p.SpeedBps);
                 string hint = p.TotalBytes > 1 && p.DoneBytes > 0
                     ? Fmt.Size(p.DoneBytes) + " / " + Fmt.Size(p.TotalBytes) + "   " + Fmt.Speed(p.SpeedBps) + "   "
-                      + (Fmt.Eta(p.TotalBytes - p.DoneBytes, p.SpeedBps).Length > 0 ? Lang.T("eta", Fmt.Eta(p.TotalBytes - p.DoneBytes, p.SpeedBps)) : "")
+                      + (eta.Length > 0 ? Lang.T("eta", eta) : "")
                     : "";
                 _bottom.SetStatus(string.IsNullOrEmpty(p.File) ? p.Status : p.Status + "  " + p.File, hint.Trim());
             }));
@@ -293,7 +295,6 @@ namespace MuLauncher.UI
             int i = _cfg.Languages.FindIndex(l => Lang.CodeOf(l) == Lang.CodeOf(_cfg.UserLang));
             if (i >= 0 && i != _bottom.CmbLang.SelectedIndex) _bottom.CmbLang.SelectedIndex = i;
             ShowStatus(_state, _statusKey, _statusArgs);
-            Poll();
             foreach (Control c in new Control[] { _sidebar, _art, _bottom, _slots, _top })
                 if (c != null) c.Invalidate(true);
         }
@@ -358,7 +359,6 @@ namespace MuLauncher.UI
                 if (_closing || !IsHandleCreated) return;
                 BeginInvoke(new Action(() =>
                 {
-                    _onlineHint = Lang.T(online ? "online" : "offline");
                     _bottom.OnlineState = online ? 1 : 2;
                     if (_slots != null) { _slots.ServerOnline = online; _slots.Invalidate(); }
                     if (discord > -2) { _sidebar.DiscordOnline = discord; _sidebar.Invalidate(); }
