@@ -50,7 +50,8 @@ INI
 # What the stand-in servers serve: a small client, a skin and a station list.
 [ -f "$run/serve/client/Data/Main.dat" ] || head -c 20000 /dev/urandom > "$run/serve/client/Data/Main.dat"
 echo "client text $(date +%s)" > "$run/serve/client/Data/Notes.txt"
-[ -f "$run/serve/skin/bg/bg.jpg" ] || convert -size 900x560 gradient:'#47306b-#0f1320' "$run/serve/skin/bg/bg.jpg"
+[ -f "$run/serve/skin/bg/bg.jpg" ] || convert -size 900x560 gradient:'#47306b-#0f1320' "$run/serve/skin/bg/bg.jpg" 2>/dev/null \
+  || cp src/embedded/mode-multi.jpg "$run/serve/skin/bg/bg.jpg"     # without ImageMagick
 echo '[{"id":1,"prefix":"rock","title":"Rock"},{"id":2,"prefix":"club","title":"Club"},{"id":3,"prefix":"chill","title":"Chill"},{"id":4,"prefix":"jazz","title":"Jazz"}]' > "$run/serve/stations.json"
 
 pkill -f "stubs/servers/servers.py" 2>/dev/null || true

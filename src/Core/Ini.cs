@@ -41,9 +41,10 @@ namespace MuLauncher.Core
         public void Save(string path)
         {
             var sb = new StringBuilder();
-            foreach (var s in _sections)
+            // безымянная секция (ключи до первого заголовка) — первой и без строки []
+            foreach (var s in _sections.OrderBy(x => x.Key.Length == 0 ? 0 : 1))
             {
-                sb.Append('[').Append(s.Key).Append("]\r\n");
+                if (s.Key.Length > 0) sb.Append('[').Append(s.Key).Append("]\r\n");
                 foreach (var kv in s.Value) sb.Append(kv.Key).Append('=').Append(kv.Value).Append("\r\n");
                 sb.Append("\r\n");
             }

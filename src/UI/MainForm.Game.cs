@@ -21,6 +21,7 @@ namespace MuLauncher.UI
         private int _watchBusy;
         private readonly HashSet<string> _struck = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<int, DateTime> _pendingEmbed = new Dictionary<int, DateTime>();
+        private readonly HashSet<int> _starting = new HashSet<int>();   // слоты, чей запуск ещё в проверке
         private bool _hotkeys;
 
         [DllImport("user32.dll", SetLastError = true)] private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint mods, uint vk);
@@ -106,7 +107,7 @@ namespace MuLauncher.UI
         /// <summary>Клиент n в режиме multi: в свой слот, с окном лаунчера для встраивания при EmbedMode.</summary>
         private void StartClient(int n)
         {
-            if (n <= 0 || n > _cfg.MaxClients || _session.ByNumber(n) != null) return;
+            if (n <= 0 || n > _cfg.MaxClients || _session.ByNumber(n) != null || _starting.Contains(n)) return;
             StartGame(n);
         }
 
@@ -121,6 +122,7 @@ namespace MuLauncher.UI
             launcher.ApplySettings(_cfg);
             launcher.ApplyGraphics(_cfg);
             var keep = _state;
+            _starting.Add(slot);
             ShowStatus(LauncherState.Checking, "ac_checking");
             var ct = _cts.Token;
             var m = _manifest;
@@ -140,6 +142,7 @@ namespace MuLauncher.UI
         /// <summary>Итог проверок: блокирующие — отказ с окном, предупреждения — показать и запускать.</summary>
         private void Launch(int slot, List<CheatProblem> probs, List<CheatProblem> master, LauncherState keep)
         {
+            _starting.Remove(slot);
             var blocking = AntiCheat.Blocking(probs);
             if (blocking.Count > 0)
             {
@@ -150,8 +153,9 @@ namespace MuLauncher.UI
             }
             if (master.Count > 0)
             {
-                ShowStatus(keep == LauncherState.Playing ? LauncherState.Playing : LauncherState.Ready, "verify_broken", master.Count);
-                MessageBox.Show(this, Lang.T("verify_broken", string.Join(", ", master.Take(6).Select(p => p.What))) + "\n\n" + Lang.T("verify_hint"),
+                string names = string.Join(", ", master.Take(6).Select(p => p.What));
+                ShowStatus(keep == LauncherState.Playing ? LauncherState.Playing : LauncherState.Ready, "verify_broken", names);
+                MessageBox.Show(this, Lang.T("verify_broken", names) + "\n\n" + Lang.T("verify_hint"),
                                 Lang.T("ac_title"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
@@ -164,6 +168,7 @@ namespace MuLauncher.UI
             try
             {
                 bool embed = slot > 0 && _cfg.EmbedMode;
+                PlatformServices.Current.Chores.BeforeLaunch(_cfg);
                 c = _session.Start(_cfg, slot > 0 ? slot : 1, embed && _host != null ? _host.Handle : IntPtr.Zero);
                 if (embed) _pendingEmbed[c.Number] = DateTime.UtcNow;
             }
@@ -254,7 +259,7 @@ namespace MuLauncher.UI
             _sidebar.SetClients(_session, _session.AliveCount > 1 || _cfg.ClientBarSolo);
             _sidebar.SetActiveClient(_active);
             if (_slots != null) _slots.SetSession(_session, _active);
-            if (_top != null) { _top.Status = ActiveStatus(); _top.Invalidate(); }
+            ShowStatus(_state, _statusKey, _statusArgs);   // Start — «start_more», пока есть свободный слот
         }
 
         private string ActiveStatus()
@@ -300,7 +305,12 @@ namespace MuLauncher.UI
             {
                 IntPtr child = _cfg.UseClientEmbed ? emb.FindChildOf(_host.Handle, c.Process.Id) : IntPtr.Zero;
                 if (child != IntPtr.Zero) { c.Window = child; emb.AdoptChild(c, child); done = true; }
-                else done = c.Window != IntPtr.Zero && emb.Attach(c, Handle);
+                else
+                {
+                    IntPtr w = c.Window;
+                    if (w != IntPtr.Zero) emb.HideEarly(w);   // не мелькать до встраивания
+                    done = w != IntPtr.Zero && emb.Attach(c, Handle);
+                }
             }
             catch (Exception e) { Log.Warn("встраивание клиента " + c.Number + ": " + e.Message); done = false; }
             if (done) { _pendingEmbed.Remove(c.Number); ShowClient(c); }

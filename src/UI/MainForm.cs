@@ -58,7 +58,7 @@ namespace MuLauncher.UI
         {
             _cfg = cfg;
             // язык интерфейса — до первого текста на экране
-            Lang.Use(Lang.CodeOf(cfg.UserLang), cfg.ResourceDir);
+            Lang.Use(Lang.CodeOf(cfg.UserLang), cfg.ExeDir);
             Text = cfg.Title;
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
@@ -131,7 +131,8 @@ namespace MuLauncher.UI
             _bottom.SetStatus(Lang.T(key, args), state == LauncherState.Updating ? "" : online);
             _bottom.BtnStart.Text = Lang.T(state == LauncherState.NeedUpdate ? "update"
                 : state == LauncherState.NeedClient || state == LauncherState.NotInstalled ? "download_client"
-                : state == LauncherState.Error ? "retry" : "start");
+                : state == LauncherState.Error ? "retry"
+                : _multi && _session.AliveCount > 0 && _session.FreeNumber(_cfg.MaxClients) > 0 ? "start_more" : "start");
             _bottom.BtnStart.Enabled = state != LauncherState.Checking && state != LauncherState.Updating
                 && !(state == LauncherState.Playing && !_multi);
             if (_top != null) { _top.Status = ActiveStatus(); _top.Invalidate(); }
@@ -291,7 +292,7 @@ namespace MuLauncher.UI
         /// <summary>Новый язык: таблица Lang и все тексты на экране.</summary>
         private void ApplyLanguage()
         {
-            Lang.Use(Lang.CodeOf(_cfg.UserLang), _cfg.ResourceDir);
+            Lang.Use(Lang.CodeOf(_cfg.UserLang), _cfg.ExeDir);
             int i = _cfg.Languages.FindIndex(l => Lang.CodeOf(l) == Lang.CodeOf(_cfg.UserLang));
             if (i >= 0 && i != _bottom.CmbLang.SelectedIndex) _bottom.CmbLang.SelectedIndex = i;
             ShowStatus(_state, _statusKey, _statusArgs);
@@ -368,7 +369,7 @@ namespace MuLauncher.UI
         }
 
         /// <summary>Сервер жив, если на его адрес открывается TCP-соединение за 3 секунды.</summary>
-        public static bool ServerOnline(string host, int port)
+        private static bool ServerOnline(string host, int port)
         {
             try
             {

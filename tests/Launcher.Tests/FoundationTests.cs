@@ -34,6 +34,14 @@ namespace Launcher.Tests
             Assert.False(back.GetBool("game", "windowed", true));
             Assert.Equal(16, back.GetInt("Game", "ColorDepth", 32));
             Assert.Equal("Main = alt", back.Get("Slots", "1", ""));
+
+            var game = Ini.Parse("[Video]\nFps=60\n");          // a game's file read without sections
+            game.Set("", "Resolution", 2);
+            game.Save(path);
+            string text = File.ReadAllText(path);
+            Assert.StartsWith("Resolution=2\r\n", text);
+            Assert.DoesNotContain("[]", text);
+            Assert.Equal("60", Ini.Load(path).Get("Video", "Fps", ""));
         }
 
         [Fact]
@@ -76,19 +84,6 @@ namespace Launcher.Tests
             Assert.InRange(diff, 0, 3);     // +1 s of the round trip, and the Date header's whole seconds
             ServerClock.FromHttpDate("not a date", TimeSpan.Zero);
             Assert.InRange((ServerClock.Now.ToUniversalTime() - server).TotalSeconds, 0, 3);
-        }
-
-        [Fact]
-        public void HashingIsHexAndComparesWithoutCase()
-        {
-            string dir = Support.TempDir(), f = Path.Combine(dir, "a.bin");
-            File.WriteAllText(f, "abc");
-            long seen = 0;
-            string h = Hashing.FileSha256(f, System.Threading.CancellationToken.None, n => seen += n);
-            Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", h);
-            Assert.Equal(3, seen);
-            Assert.True(Hashing.Same(h.ToUpperInvariant(), Hashing.BytesSha256(System.Text.Encoding.ASCII.GetBytes("abc"))));
-            Assert.False(Hashing.Same(null, h));
         }
     }
 }

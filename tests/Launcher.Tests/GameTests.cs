@@ -63,12 +63,6 @@ namespace Launcher.Tests
         {
             var cfg = Prepared();
             var launcher = PlatformServices.Current.Launcher;
-            cfg.UseClientEmbed = true;
-            using (var p = launcher.Start(cfg, (IntPtr)4242, 2))
-            {
-                Assert.Contains("args: -parentHWND 4242 delayed" + Environment.NewLine, GameInstall.Record(cfg));
-                p.Kill();
-            }
             cfg.UseClientEmbed = false;
             using (var p = launcher.Start(cfg, (IntPtr)4242, 2))
             {

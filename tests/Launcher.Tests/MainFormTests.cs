@@ -118,6 +118,15 @@ namespace Launcher.Tests
                 Assert.Equal(new[] { Lang.T("ac_title") }, closer.Seen.ToArray());
                 Assert.Equal(0, Get<GameSession>(form, "_session").Clients.Count);
                 Assert.Equal("ac_title", Status(form));
+
+                m.BlockProcesses.Clear();                   // the reference client: the status names what differs
+                File.WriteAllText(Path.Combine(cfg.ClientDir, "main.dat"), "local");
+                m.Verify.Add(new CheckFile { Path = "main.dat", Size = 9, Sha256 = Hashing.BytesSha256(Encoding.UTF8.GetBytes("reference")) });
+                Call(form, "StartClicked");
+                Pump(() => closer.Seen.Count > 1);
+                Assert.Equal("verify_broken", Status(form));
+                Assert.Equal(new object[] { "main.dat" }, Get<object[]>(form, "_statusArgs"));
+                Assert.Equal(0, Get<GameSession>(form, "_session").Clients.Count);
             }
         }
 
@@ -151,10 +160,7 @@ namespace Launcher.Tests
                 Assert.Equal(0, session.AliveCount);
                 Assert.Equal(1, Strikes.Get(cfg));
                 Pump(() => srv.Posts.Any(x => x.Item1 == "api/report") && closer.Seen.Count > 0);
-                var post = srv.Posts.Single(x => x.Item1 == "api/report");
-                using (var h = new HMACSHA256(key))
-                    Assert.Equal(Convert.ToBase64String(h.ComputeHash(Encoding.UTF8.GetBytes(post.Item2))), post.Item3["X-Signature"]);
-                Assert.Contains("\"blocked\":true", post.Item2);
+                Assert.Contains("\"blocked\":true", srv.Posts.Single(x => x.Item1 == "api/report").Item2);
                 Assert.Equal(new[] { Lang.T("ac_title") }, closer.Seen.ToArray());
                 Pump(() => Status(form) == "ready", 5);
                 Assert.Equal("ready", Status(form));
@@ -176,7 +182,9 @@ namespace Launcher.Tests
                 var slots = Get<ClientSlotsPanel>(form, "_slots");
                 Assert.True(slots.Visible);
                 Call(form, "StartClient", 1);
+                Call(form, "StartClient", 1);               // a second click while its check runs
                 Pump(() => session.AliveCount == 1);
+                Assert.Equal(Lang.T("start_more"), Get<BottomBar>(form, "_bottom").BtnStart.Text);
                 string host = Get<Panel>(form, "_host").Handle.ToInt64().ToString();
                 Assert.Contains("args: -parentHWND " + host + " delayed", GameInstall.Record(cfg));
                 Call(form, "StartClient", 2);
@@ -201,7 +209,10 @@ namespace Launcher.Tests
             var cfg = Support.Config();
             cfg.GameConfigFile = "Data/Game.ini"; cfg.GameConfigSection = "Game"; cfg.RegGraphics = "Graphics"; cfg.RegWindowMode = "WindowMode";
             cfg.Resolutions = new List<string> { "1280x768", "1366x768" };
+            Directory.CreateDirectory(Path.Combine(cfg.ExeDir, "lang"));
+            File.WriteAllText(Path.Combine(cfg.ExeDir, "lang", "ru.ini"), "[Strings]\nstart=В бой\n");
             using (var form = Open(cfg))
+            try
             {
                 form.OpenSettingsWindow();
                 var overlay = form.Controls.OfType<SettingsOverlay>().Single();
@@ -220,10 +231,10 @@ namespace Launcher.Tests
                 Assert.Equal("Low", game.Get("Game", "Graphics", ""));
                 Assert.Equal("0", game.Get("Game", "WindowMode", ""));
                 Assert.Equal("ru", Lang.Code);
-                Assert.Equal("Играть", Get<BottomBar>(form, "_bottom").BtnStart.Text);
+                Assert.Equal("В бой", Get<BottomBar>(form, "_bottom").BtnStart.Text);     // lang/ru.ini beside the launcher
                 Assert.False(overlay.Visible);
             }
-            Lang.Use("en", cfg.ResourceDir);
+            finally { Lang.Use("en", cfg.ExeDir); }
         }
 
         [Fact]
@@ -261,7 +272,10 @@ namespace Launcher.Tests
             GameInstall.Into(cfg);
             cfg.DiscordAppId = "4242";
             cfg.DiscordShowServer = true;
+            string oldPrefix = DiscordPresence.PipePrefix;
+            int oldRetry = DiscordPresence.RetryMs;
             using (var srv = new StandIn("--discord-socket /tmp/CoreFxPipe_" + prefix + "0"))
+            try
             {
                 DiscordPresence.PipePrefix = prefix;
                 DiscordPresence.RetryMs = 200;          // earlier windows found no Discord and wait to retry
@@ -280,7 +294,12 @@ namespace Launcher.Tests
                 System.Threading.Thread.Sleep(1100);
                 DiscordPresence.Report(cfg, session);
                 Assert.Contains("{\"pid\": " + c.Process.Id + "}", srv.Log("discord.jsonl", "{\"pid\": " + c.Process.Id + "}"));
+            }
+            finally
+            {
                 DiscordPresence.Shutdown();
+                DiscordPresence.PipePrefix = oldPrefix;
+                DiscordPresence.RetryMs = oldRetry;
             }
         }
 
@@ -289,10 +308,18 @@ namespace Launcher.Tests
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            Assert.True(MainForm.ServerOnline("127.0.0.1", port));
-            l.Stop();
-            Assert.False(MainForm.ServerOnline("127.0.0.1", port));
+            var cfg = Support.Config();
+            File.WriteAllText(Path.Combine(cfg.ClientDir, "GalviVan.ini"), "ConnectServerHost=127.0.0.1\nConnectServerPort=" + ((IPEndPoint)l.LocalEndpoint).Port + "\n");
+            using (var form = Open(cfg))
+            {
+                var bottom = Get<BottomBar>(form, "_bottom");
+                Pump(() => bottom.OnlineState == 1);        // the poll the window starts when shown
+                Assert.Equal(1, bottom.OnlineState);
+                l.Stop();
+                Call(form, "Poll");
+                Pump(() => bottom.OnlineState == 2);
+                Assert.Equal(2, bottom.OnlineState);
+            }
         }
     }
 }

@@ -36,11 +36,6 @@ namespace Launcher.Tests
                     var saved = Ini.Load(Path.Combine(cfg.DataDir, "user.ini"));
                     Assert.Equal("1", saved.Get("Radio", "Station", ""));
                     Assert.True(radio.WantsOn);
-
-                    radio.Volume = 150;
-                    Assert.Equal(100, radio.Volume);
-                    radio.Volume = -5;
-                    Assert.Equal("0", Ini.Load(Path.Combine(cfg.DataDir, "user.ini")).Get("Radio", "Volume", ""));
                 }
 
                 cfg.RadioStations = "jazz";

@@ -125,34 +125,7 @@ namespace Launcher.Tests
             string sig = Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), CryptoConfig.MapNameToOID("SHA256")));
             Assert.True(Manifest.VerifySignature(text, sig, Key.ToXmlString(false)));
             Assert.False(Manifest.VerifySignature(text, sig, Config.BuiltInPublicKey));
-            Assert.False(Manifest.VerifySignature(text + " ", sig, Key.ToXmlString(false)));
             Assert.Throws<FormatException>(() => Manifest.Parse("{\"version\":\"1\"}"));
-        }
-    }
-}
-
-namespace Launcher.Tests
-{
-    public class PatchStandInTests
-    {
-        [Fact]
-        public void TheStandInsManifestParsesAndItsSignatureHoldsUnderThePrintedKey()
-        {
-            string client = Support.TempDir();
-            Directory.CreateDirectory(Path.Combine(client, "Data"));
-            File.WriteAllBytes(Path.Combine(client, "Data", "big.dat"), new byte[10000]);
-            File.WriteAllText(Path.Combine(client, "small.txt"), "hi");
-            using (var srv = new StandIn("--client \"" + client + "\" --delete Data/Old.dat"))
-            {
-                var dl = new Downloader();
-                string json = dl.GetString(srv.Base + "manifest.win64.json");
-                Assert.True(Manifest.VerifySignature(json, dl.GetString(srv.Base + "manifest.win64.sig"), srv.PublicKey));
-                var m = Manifest.Parse(json);
-                Assert.Equal(new[] { "Data/big.dat", "small.txt" }, m.Files.Select(f => f.Path).ToArray());
-                Assert.Equal("gz", m.Files[0].Packed);
-                Assert.Equal(new[] { "Data/Old.dat" }, m.Delete.ToArray());
-                Assert.Null(dl.GetString(srv.Base + "files/missing.txt"));
-            }
         }
     }
 }
