@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
+using MuLauncher.Core.Platform;
 
 namespace MuLauncher.Core
 {
@@ -13,16 +14,6 @@ namespace MuLauncher.Core
     /// </summary>
     public static class MemoryScan
     {
-        public class Opener
-        {
-            public int Pid;
-            public string Name = "";
-            public string Path = "";
-            public bool CanWrite;
-            public bool ValidlySigned;
-            public string Publisher = "";
-        }
-
         const int SystemExtendedHandleInformation = 64;
         const uint STATUS_INFO_LENGTH_MISMATCH = 0xC0000004;
         const uint PROCESS_DUP_HANDLE = 0x0040, PROCESS_QUERY_LIMITED_INFORMATION = 0x1000, PROCESS_VM_WRITE = 0x0020;
@@ -51,9 +42,9 @@ namespace MuLauncher.Core
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
 
-        public static List<Opener> FindOpeners(ICollection<int> gamePids, HashSet<string> allowNames)
+        public static List<ProcessOpener> FindOpeners(ICollection<int> gamePids, HashSet<string> allowNames)
         {
-            var result = new List<Opener>();
+            var result = new List<ProcessOpener>();
             if (gamePids == null || gamePids.Count == 0) return result;
             IntPtr buf = IntPtr.Zero;
             try
@@ -74,7 +65,7 @@ namespace MuLauncher.Core
                 int size = Marshal.SizeOf(typeof(HandleEntry));
                 IntPtr first = buf + IntPtr.Size * 2;
                 int self = Process.GetCurrentProcess().Id;
-                var seen = new Dictionary<int, Opener>();
+                var seen = new Dictionary<int, ProcessOpener>();
                 var owners = new Dictionary<int, IntPtr>();
                 try
                 {
@@ -93,7 +84,7 @@ namespace MuLauncher.Core
                         int target = GetProcessId(dup);
                         CloseHandle(dup);
                         if (target == 0 || !gamePids.Contains(target)) continue;
-                        Opener o;
+                        ProcessOpener o;
                         if (!seen.TryGetValue(owner, out o))
                         {
                             o = Describe(owner);
@@ -111,9 +102,9 @@ namespace MuLauncher.Core
             return result;
         }
 
-        private static Opener Describe(int pid)
+        private static ProcessOpener Describe(int pid)
         {
-            var o = new Opener { Pid = pid };
+            var o = new ProcessOpener { Pid = pid };
             try { o.Name = Process.GetProcessById(pid).ProcessName; } catch { return null; }
             IntPtr h = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
             if (h != IntPtr.Zero)
