@@ -24,24 +24,29 @@ namespace MuLauncher.Core
         {
             int res = cfg.Resolutions.FindIndex(r => string.Equals(r, cfg.UserResolution, StringComparison.OrdinalIgnoreCase));
             ClientLang lang = cfg.CurrentClientLang;
-            Write(cfg, cfg.RegId, cfg.UserId);
-            if (res >= 0) Write(cfg, cfg.RegResolution, res);
-            Write(cfg, cfg.RegColorDepth, cfg.UserColorDepth);
-            Write(cfg, cfg.RegWindowMode, cfg.UserWindowed ? 1 : 0);
-            Write(cfg, cfg.RegSound, cfg.UserSound ? 1 : 0);
-            Write(cfg, cfg.RegMusic, cfg.UserMusic ? 1 : 0);
-            Write(cfg, cfg.RegVolume, cfg.UserSound || cfg.UserMusic ? 100 : 0);
-            if (lang != null) Write(cfg, cfg.RegLang, lang.Code, false);
+            Ini file = LoadFile(cfg);
+            Write(cfg, file, cfg.RegId, cfg.UserId);
+            if (res >= 0) Write(cfg, file, cfg.RegResolution, res);
+            Write(cfg, file, cfg.RegColorDepth, cfg.UserColorDepth);
+            Write(cfg, file, cfg.RegWindowMode, cfg.UserWindowed ? 1 : 0);
+            Write(cfg, file, cfg.RegSound, cfg.UserSound ? 1 : 0);
+            Write(cfg, file, cfg.RegMusic, cfg.UserMusic ? 1 : 0);
+            Write(cfg, file, cfg.RegVolume, cfg.UserSound || cfg.UserMusic ? 100 : 0);
+            if (lang != null) Write(cfg, null, cfg.RegLang, lang.Code);
             // в файле настроек язык лежит под ключом Language и по имени
-            if (lang != null) WriteFile(cfg, "Language", lang.Name);
+            if (lang != null && file != null) file.Set(cfg.GameConfigSection ?? "", "Language", lang.Name);
+            SaveFile(cfg, file);
         }
 
         public static void ApplyGraphics(Config cfg)
         {
-            Write(cfg, cfg.RegGraphics, cfg.UserGraphics);
+            Ini file = LoadFile(cfg);
+            Write(cfg, file, cfg.RegGraphics, cfg.UserGraphics);
+            SaveFile(cfg, file);
         }
 
-        private static void Write(Config cfg, string name, object value, bool toFile = true)
+        /// <summary>Значение в реестр и, если file не null, в файл настроек (он сохраняется один раз, SaveFile).</summary>
+        private static void Write(Config cfg, Ini file, string name, object value)
         {
             if (string.IsNullOrEmpty(name)) return;
             if (!string.IsNullOrEmpty(cfg.RegPath))
@@ -53,21 +58,32 @@ namespace MuLauncher.Core
                 }
                 catch (Exception e) { Log.Warn("настройка " + name + " не записана в реестр: " + e.Message); }
             }
-            if (toFile) WriteFile(cfg, name, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+            if (file != null) file.Set(cfg.GameConfigSection ?? "", name, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        private static void WriteFile(Config cfg, string key, string value)
+        private static string FilePath(Config cfg)
         {
-            if (string.IsNullOrEmpty(cfg.GameConfigFile)) return;
+            return Path.Combine(cfg.ClientDir, cfg.GameConfigFile.Replace('/', Path.DirectorySeparatorChar));
+        }
+
+        /// <summary>Файл настроек игры ([Game] ConfigFile); null — не задан или не прочитан.</summary>
+        private static Ini LoadFile(Config cfg)
+        {
+            if (string.IsNullOrEmpty(cfg.GameConfigFile)) return null;
+            try { return Ini.Load(FilePath(cfg)); }
+            catch (Exception e) { Log.Warn(cfg.GameConfigFile + " не прочитан: " + e.Message); return null; }
+        }
+
+        private static void SaveFile(Config cfg, Ini file)
+        {
+            if (file == null) return;
             try
             {
-                string path = Path.Combine(cfg.ClientDir, cfg.GameConfigFile.Replace('/', Path.DirectorySeparatorChar));
-                Ini ini = Ini.Load(path);
-                ini.Set(cfg.GameConfigSection ?? "", key, value ?? "");
+                string path = FilePath(cfg);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                ini.Save(path);
+                file.Save(path);
             }
-            catch (Exception e) { Log.Warn("настройка " + key + " не записана в " + cfg.GameConfigFile + ": " + e.Message); }
+            catch (Exception e) { Log.Warn("настройки не записаны в " + cfg.GameConfigFile + ": " + e.Message); }
         }
 
         /// <summary>
