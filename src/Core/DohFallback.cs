@@ -160,6 +160,7 @@ namespace MuLauncher.Core
             CancellationToken ct, int timeoutMs, string userAgent)
         {
             Uri uri = new Uri(url);
+            long start = sink.Position;
             // Four requests at most. A redirect on the fourth ends in "too many redirects".
             for (int hop = 0; hop < 4; hop++)
             {
@@ -189,6 +190,10 @@ namespace MuLauncher.Core
                     {
                         last = ex;
                         Log.Warn("direct GET " + uri.AbsolutePath + " via " + ip + ": " + ex.Message);
+                        // What this address wrote before it failed is dropped and taken back from the
+                        // progress, so the next address writes the body from the start again.
+                        long written = sink.Position - start;
+                        if (written > 0) { sink.SetLength(start); sink.Position = start; if (onChunk != null) onChunk(-written); }
                         continue;
                     }
                     break;

@@ -254,8 +254,8 @@ namespace MuLauncher.Core
 
         private static string ParseStr(string s, ref int i)
         {
-            // Callers position i on the opening quote.
-            if (s[i] != '"')
+            // Callers position i on the opening quote; text that ends here is no string either.
+            if (i >= s.Length || s[i] != '"')
             {
                 throw new System.FormatException("JSON: ожидалась строка");
             }
@@ -288,6 +288,8 @@ namespace MuLauncher.Core
                         case 'r': sb.Append('\r'); break;
                         case 't': sb.Append('\t'); break;
                         case 'u':
+                            // Fewer than four digits left: the text ends inside the string.
+                            if (i + 4 > s.Length) throw new System.FormatException("JSON: незакрытая строка");
                             sb.Append((char)System.UInt16.Parse(s.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture));
                             i += 4;
                             break;

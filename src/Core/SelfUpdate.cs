@@ -109,8 +109,10 @@ namespace MuLauncher.Core
                 for (int i = 0; i < 30; i++)
                 {
                     try { File.Copy(CurrentExe, targetExe, true); break; }
-                    catch (IOException) { Thread.Sleep(300); }
-                    catch (UnauthorizedAccessException) { Thread.Sleep(300); }
+                    // The last failure is not swallowed: the old launcher is then not restarted
+                    // as if updated, and the catch below tells the user.
+                    catch (IOException) when (i < 29) { Thread.Sleep(300); }
+                    catch (UnauthorizedAccessException) when (i < 29) { Thread.Sleep(300); }
                 }
 
                 MakeExecutable(targetExe);

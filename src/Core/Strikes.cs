@@ -20,8 +20,8 @@ namespace MuLauncher.Core
         const string FileName = "ac.dat";
 
         /// <summary>
-        /// Подписи нет: число записано до того, как счётчик стал подписываться.
-        /// Такое число не считается подделкой.
+        /// Подписи нет: число записано без ключа. При ключе такое число для
+        /// счётчика нарушений считается подделкой (см. Verify).
         /// </summary>
         static bool Unsigned(byte[] sign)
         {
@@ -36,11 +36,11 @@ namespace MuLauncher.Core
             // The larger value wins, so deleting or zeroing either store alone does not lower the
             // count. For example, registry 3 (valid) and a missing file give 3.
             int best = Math.Max(fromReg, fromFile);
-            // Счётчик без подписи переподписывается под текущим ключом как есть,
-            // не засчитываясь как подделка.
+            // Счётчик без подписи засчитан как подделка и переподписывается под
+            // текущим ключом таким, каким прочитан.
             if (best > 0 && (legacyReg || legacyFile))
             {
-                Log.Info("strike counter was stored without a signature (no key file before 1.4.10) - signing it as it stands, NOT counting it as tampering");
+                Log.Info("strike counter was stored without a signature - counted as tampering, signing it as read");
                 // This rewrites both stores with a signature under the current key, so the next
                 // Get no longer sees them as legacy.
                 Write(cfg, best);
@@ -246,7 +246,9 @@ namespace MuLauncher.Core
             // With no key from LauncherKeyStore, nothing can be checked, and the stored number is
             // used as is.
             if (expected == null) return count;   // ключ не достался — доверяем числу
-            if (Unsigned(sign)) { legacy = true; return count; }   // записано без подписи — см. Unsigned
+            // An unsigned number under a key is as forged as a wrong signature, so a count lowered by
+            // hand with the signature dropped is not believed.
+            if (Unsigned(sign)) { legacy = true; return Tampered(); }   // записано без подписи — см. Unsigned
             // With a key, a bad signature gives 1 instead of 0. For example, file "7|xxxx" with a
             // wrong signature reads as 1, and a valid registry value of 3 still wins through Max.
             if (sign.Length != expected.Length) return Tampered();

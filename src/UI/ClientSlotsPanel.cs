@@ -88,6 +88,8 @@ namespace MuLauncher.UI
             {
                 if (_clockTimer != null) { _clockTimer.Stop(); _clockTimer.Dispose(); }
                 if (_radioBlock != null) _radioBlock.Dispose();
+                if (_logo != null) _logo.Dispose();
+                if (_banner != null) _banner.Dispose();
             }
             base.Dispose(disposing);
         }
@@ -208,12 +210,12 @@ namespace MuLauncher.UI
             // when nothing else changed.
             bool radioMove = _radioBlock != null && _radioBlock.MouseMove(e.Location);
             bool radioHot = _radioBlock != null && _radioBlock.Hot;
-            // Repaint and cursor change happen only when some hover state changed, not on every
-            // move.
+            // The cursor follows every move, the logo area included, which has no hover state of
+            // its own. Repaint happens only when some hover state changed, not on every move.
+            Cursor = (row >= 0 || banner || radioHot || e.Y < LogoBottom) ? Cursors.Hand : Cursors.Default;
             if (row != _hoverRow || btn != _hoverButton || gear != _hoverGear || banner != _hoverBanner || radioMove)
             {
                 _hoverRow = row; _hoverButton = btn; _hoverGear = gear; _hoverBanner = banner;
-                Cursor = (row >= 0 || banner || radioHot || e.Y < LogoBottom) ? Cursors.Hand : Cursors.Default;
                 Invalidate();
             }
             base.OnMouseMove(e);

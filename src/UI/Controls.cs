@@ -176,7 +176,7 @@ namespace MuLauncher.UI
             /// <summary>
             /// Clicking anywhere outside deactivates the popup and closes it.
             /// </summary>
-            protected override void OnDeactivate(EventArgs e) { base.OnDeactivate(e); Close(); }
+            protected override void OnDeactivate(EventArgs e) { base.OnDeactivate(e); _owner._closedAt = Environment.TickCount; Close(); }
             protected override void OnMouseMove(MouseEventArgs e)
             {
                 int i = IndexAt(e.Y);
@@ -193,9 +193,9 @@ namespace MuLauncher.UI
             private int IndexAt(int y)
             {
                 // The 4 px offset is the top padding. Integer division truncates toward zero, so y
-                // values 0 to 3 still map to row 0.
+                // values 0 to 3 still map to row 0. Only the nine drawn rows can be hit.
                 int i = (y - 4) / _owner.ItemHeight;
-                return (i < 0 || i >= _owner.Items.Count) ? -1 : i;
+                return (i < 0 || i >= Math.Min(9, _owner.Items.Count)) ? -1 : i;
             }
             protected override void OnPaint(PaintEventArgs e)
             {
@@ -233,6 +233,7 @@ namespace MuLauncher.UI
         private int _index = -1;
         private bool _hover;
         private PopupList _popup;
+        private int _closedAt;   // when the list last closed on losing activation
 
         public FlatCombo()
         {
@@ -286,6 +287,9 @@ namespace MuLauncher.UI
         private void TogglePopup()
         {
             if (_popup != null && _popup.Visible) { _popup.HidePopup(); return; }
+            // A press on the combo deactivates its open list first, which closes it; that same
+            // press must not open it again.
+            if (_popup != null && Environment.TickCount - _closedAt < 300) return;
             if (Items.Count == 0) return;
             _popup = new PopupList(this);
             _popup.ShowAt(this);

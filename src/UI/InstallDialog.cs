@@ -70,6 +70,7 @@ namespace MuLauncher.UI
 
                 var small = new Font(form.Font.FontFamily, form.Font.Size - 0.5f);
                 var bold = new Font(form.Font, FontStyle.Bold);
+                form.Disposed += delegate { small.Dispose(); bold.Dispose(); hint.Font.Dispose(); };
 
                 list.DrawItem += delegate(object s, DrawItemEventArgs e)
                 {

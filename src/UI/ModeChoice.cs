@@ -315,6 +315,7 @@ namespace MuLauncher.UI
                         g.FillRectangle(sh, shade);
                     }
                     g.Clip = saved;
+                    saved.Dispose();   // g.Clip gave a copy, and setting it copies again
                 }
 
                 // Title, hint and button sit at Bottom-122, -88 and -42, all inside the 190 px

@@ -57,6 +57,8 @@ namespace MuLauncher.UI
         protected override void Dispose(bool disposing)
         {
             if (disposing && _clockTimer != null) { _clockTimer.Stop(); _clockTimer.Dispose(); }
+            if (disposing && _logo != null) _logo.Dispose();
+            if (disposing && _banner != null) _banner.Dispose();
             base.Dispose(disposing);
         }
 
@@ -213,6 +215,7 @@ namespace MuLauncher.UI
         {
             _hover = -1;
             _hoverDiscord = false;
+            _hoverClient = -1;
             Invalidate();
             base.OnMouseLeave(e);
         }

@@ -85,6 +85,12 @@ namespace Launcher.Tests
                 k.SetValue("Strikes", 0, RegistryValueKind.DWord);      // zeroed by hand
             File.WriteAllText(Path.Combine(cfg.DataDir, "ac.dat"), "9|" + Convert.ToBase64String(new byte[32]));
             Assert.Equal(1, Strikes.Get(cfg));                         // a forged count reads as one strike
+            Strikes.Add(cfg, "test");
+            Assert.Equal(3, Strikes.Add(cfg, "test"));
+            using (var k = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Webzen\Mu2\Launch"))
+            { k.SetValue("Strikes", 2, RegistryValueKind.DWord); k.DeleteValue("StrikesSign"); }
+            File.WriteAllText(Path.Combine(cfg.DataDir, "ac.dat"), "2|");
+            Assert.Equal(1, Strikes.Get(cfg));                         // lowered with the signature dropped: forged too
             Strikes.Reset(cfg);
         }
 

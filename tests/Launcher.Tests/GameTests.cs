@@ -67,7 +67,7 @@ namespace Launcher.Tests
             using (var p = launcher.Start(cfg, (IntPtr)4242, 2))
             {
                 Assert.Contains("args: " + Environment.NewLine, GameInstall.Record(cfg));
-                p.Kill();
+                try { p.Kill(); } catch (InvalidOperationException) { }     // it may have closed already
             }
         }
 

@@ -217,7 +217,16 @@ namespace Launcher.Tests
                 form.OpenSettingsWindow();
                 var overlay = form.Controls.OfType<SettingsOverlay>().Single();
                 Assert.True(overlay.Visible);
-                Get<FlatCombo>(overlay, "_res").SelectedItem = "1366x768";
+                var res = Get<FlatCombo>(overlay, "_res");
+                var press = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
+                Call(res, "OnMouseDown", press);
+                var list = Get<Form>(res, "_popup");
+                Assert.True(list.Visible);
+                Call(list, "OnDeactivate", EventArgs.Empty);          // a press on the combo takes the list's activation first,
+                Call(res, "OnMouseDown", press);                       // then closes it rather than opening it again
+                Assert.Same(list, Get<Form>(res, "_popup"));
+                Assert.False(list.Visible);
+                res.SelectedItem = "1366x768";
                 Get<FlatCombo>(overlay, "_gfx").SelectedItem = "Low";
                 Get<FlatCheck>(overlay, "_windowed").SetChecked(false);
                 Get<FlatCombo>(overlay, "_lang").SelectedItem = "Russian";

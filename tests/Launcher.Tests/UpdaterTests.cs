@@ -125,7 +125,8 @@ namespace Launcher.Tests
             string sig = Convert.ToBase64String(Key.SignData(Encoding.UTF8.GetBytes(text), CryptoConfig.MapNameToOID("SHA256")));
             Assert.True(Manifest.VerifySignature(text, sig, Key.ToXmlString(false)));
             Assert.False(Manifest.VerifySignature(text, sig, Config.BuiltInPublicKey));
-            Assert.Throws<FormatException>(() => Manifest.Parse("{\"version\":\"1\"}"));
+            foreach (string bad in new[] { "{\"version\":\"1\"}", "{", "{\"version\":\"1\",", "{\"version\":\"\\u12" })
+                Assert.Throws<FormatException>(() => Manifest.Parse(bad));
         }
     }
 }

@@ -13,7 +13,8 @@ namespace GalviVan.Core.Machine
         static extern int RegGetValueW(System.IntPtr hkey, string subKey, string value, int flags, System.IntPtr type, byte[] data, ref int size);
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         static extern uint GetSystemFirmwareTable(uint provider, uint tableId, byte[] buffer, uint size);
-        public static bool Weak { get; private set; }
+        static bool weak;
+        public static bool Weak { get { Get(); return weak; } }
         public static string Sources { get { Get(); return sources; } }
         /// <summary>
         /// The first call fixes the result. Later calls return the cached string even if the
@@ -34,8 +35,8 @@ namespace GalviVan.Core.Machine
             catch { }
             // Weak means no hardware source gave a value. The fallback uses machine and user name,
             // so renaming either changes the ID.
-            Weak = parts.Count == 0;
-            if (Weak) { Add(parts, names, "names", Environment.MachineName + "|" + Environment.UserName); if (parts.Count == 0) parts.Add("unknown"); }
+            weak = parts.Count == 0;
+            if (weak) { Add(parts, names, "names", Environment.MachineName + "|" + Environment.UserName); if (parts.Count == 0) parts.Add("unknown"); }
             sources = string.Join("+", names.ToArray());
             // The OS tag is part of the hashed seed, so the same raw values under a different OS
             // tag give a different ID.
