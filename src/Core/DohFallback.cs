@@ -67,10 +67,10 @@ namespace MuLauncher.Core
         // answering and saying no. A timeout is ambiguous and is not counted.
         public static bool LooksBlocked(Exception ex)
         {
-            var wet = ex as WebException;
+            var web = ex as WebException;
             // Only WebException statuses count. Every other exception reads as not blocked.
-            if (wet == null) return false;
-            var s = wet.Status;
+            if (web == null) return false;
+            var s = web.Status;
             return s == WebExceptionStatus.NameResolutionFailure
                 || s == WebExceptionStatus.ConnectFailure
                 || s == WebExceptionStatus.TrustFailure

@@ -119,12 +119,12 @@ namespace MuLauncher.Core
         {
             Exception last = null;
             LastStatus = null;
-            bool fallbackCan = DohFallback.Covers(HostOf(url));   // запасной путь действует только для своих хостов
+            bool covered = DohFallback.Covers(HostOf(url));   // запасной путь действует только для своих хостов
             for (int attempt = 0; attempt <= Retries; attempt++)
             {
                 try
                 {
-                    if (fallbackCan && DohFallback.Active)
+                    if (covered && DohFallback.Active)
                     {
                         // включён запасной путь — обычный запрос пойдёт по нему
                         byte[] via = GetDirect(url);
@@ -146,7 +146,7 @@ namespace MuLauncher.Core
                             int n;
                             while ((n = s.Read(buffer, 0, buffer.Length)) > 0)
                                 ms.Write(buffer, 0, n);
-                            if (fallbackCan && DohFallback.Active) continue;   // сброс ПОСЛЕ ответа: ответ не годится
+                            if (covered && DohFallback.Active) continue;   // сброс ПОСЛЕ ответа: ответ не годится
                             return ms.ToArray();
                         }
                     }
@@ -160,7 +160,7 @@ namespace MuLauncher.Core
                     HttpWebResponse httpResp = (wex != null) ? wex.Response as HttpWebResponse : null;
                     if (httpResp != null) LastStatus = httpResp.StatusCode;
                     Log.Warn("GET " + url + " attempt " + (attempt + 1) + ": " + e.Message);
-                    if (fallbackCan && !DohFallback.Active && DohFallback.LooksBlocked(e))
+                    if (covered && !DohFallback.Active && DohFallback.LooksBlocked(e))
                     {
                         DohFallback.Activate(e.Message);
                         continue;            // следующая попытка идёт по другому пути
@@ -190,7 +190,7 @@ namespace MuLauncher.Core
                                  long expectedSize, Action<long> onChunk,
                                  CancellationToken ct)
         {
-            dest = PathEx.L(dest);
+            dest = PathEx.LongPath(dest);
             string part = dest + ".part";
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dest));
             Exception last = null;
@@ -299,8 +299,8 @@ namespace MuLauncher.Core
         /// (антивирус, индексатор), ждёт 250 мс и пробует снова, всего до 8 раз.</summary>
         public static void ReplaceFile(string src, string dest)
         {
-            src = PathEx.L(src);
-            dest = PathEx.L(dest);
+            src = PathEx.LongPath(src);
+            dest = PathEx.LongPath(dest);
             for (int i = 0; i < 8; i++)
             {
                 try

@@ -164,8 +164,8 @@ namespace MuLauncher.Core
             {
                 bool frame = false;
                 int s = GetWindowLong(w, GWL_STYLE);
-                int healed = s & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
-                if ((s & (WS_CAPTION | WS_THICKFRAME)) != 0) { SetWindowLong(w, GWL_STYLE, healed); frame = true; }
+                int frameless = s & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
+                if ((s & (WS_CAPTION | WS_THICKFRAME)) != 0) { SetWindowLong(w, GWL_STYLE, frameless); frame = true; }
 
                 if (_owner != IntPtr.Zero && (IntPtr)GetWindowLongPtr(w, GWLP_HWNDPARENT) != _owner)
                 { SetWindowLongPtr(w, GWLP_HWNDPARENT, _owner); frame = true; }
@@ -214,12 +214,12 @@ namespace MuLauncher.Core
                 ShowWindow(w, SW_HIDE);
 
                 int style = e.OldStyle;
-                int healed = style & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
-                SetWindowLong(w, GWL_STYLE, healed);
+                int frameless = style & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
+                SetWindowLong(w, GWL_STYLE, frameless);
 
                 int ex = e.OldExStyle;
-                int healedEx = (ex & ~WS_EX_APPWINDOW) | WS_EX_TOOLWINDOW;
-                SetWindowLong(w, GWL_EXSTYLE, healedEx);
+                int offTaskbar = (ex & ~WS_EX_APPWINDOW) | WS_EX_TOOLWINDOW;
+                SetWindowLong(w, GWL_EXSTYLE, offTaskbar);
 
                 SetWindowLongPtr(w, GWLP_HWNDPARENT, owner);
 

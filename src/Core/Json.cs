@@ -323,11 +323,11 @@ namespace MuLauncher.Core
         public static string Write(object value, bool pretty = false)
         {
             StringBuilder sb = new StringBuilder();
-            W(sb, value, pretty, 0);
+            WriteValue(sb, value, pretty, 0);
             return sb.ToString();
         }
 
-        private static void W(StringBuilder sb, object v, bool pretty, int depth)
+        private static void WriteValue(StringBuilder sb, object v, bool pretty, int depth)
         {
             if (v == null)
             {
@@ -339,7 +339,7 @@ namespace MuLauncher.Core
             string str = v as string;
             if (str != null)
             {
-                WStr(sb, str);
+                WriteQuoted(sb, str);
                 return;
             }
             if (v is bool)
@@ -375,13 +375,13 @@ namespace MuLauncher.Core
                     first = false;
                     NewLine(sb, pretty, depth + 1);
                     // Keys of any type are written as JSON strings.
-                    WStr(sb, System.Convert.ToString(e.Key));
+                    WriteQuoted(sb, System.Convert.ToString(e.Key));
                     sb.Append(':');
                     if (pretty)
                     {
                         sb.Append(' ');
                     }
-                    W(sb, e.Value, pretty, depth + 1);
+                    WriteValue(sb, e.Value, pretty, depth + 1);
                 }
                 // An empty object adds no line break, so even pretty output is {} (and [] for
                 // lists).
@@ -405,7 +405,7 @@ namespace MuLauncher.Core
                     }
                     first = false;
                     NewLine(sb, pretty, depth + 1);
-                    W(sb, item, pretty, depth + 1);
+                    WriteValue(sb, item, pretty, depth + 1);
                 }
                 if (!first)
                 {
@@ -415,7 +415,7 @@ namespace MuLauncher.Core
                 return;
             }
             // Any other type is written as its ToString() in quotes.
-            WStr(sb, v.ToString());
+            WriteQuoted(sb, v.ToString());
         }
 
         private static void NewLine(StringBuilder sb, bool pretty, int depth)
@@ -429,7 +429,7 @@ namespace MuLauncher.Core
             sb.Append(' ', depth * 2);
         }
 
-        private static void WStr(StringBuilder sb, string s)
+        private static void WriteQuoted(StringBuilder sb, string s)
         {
             // Same escaping as Escape, plus the surrounding quotes.
             sb.Append('"');

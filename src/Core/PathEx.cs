@@ -9,7 +9,7 @@ namespace MuLauncher.Core
         /// На Windows длинный абсолютный путь получает префикс \\?\ (UNC — \\?\UNC\), чтобы
         /// обойти предел MAX_PATH; в остальных случаях путь возвращается как есть.
         /// </summary>
-        public static string L(string path)
+        public static string LongPath(string path)
         {
             if (string.IsNullOrEmpty(path) || Path.DirectorySeparatorChar != '\\') return path;
             if (path.Length < 240 || path.StartsWith(@"\\?\") || !Path.IsPathRooted(path)) return path;

@@ -136,20 +136,20 @@ namespace MuLauncher.Core
                 if (raw == null || raw.Length == 0) return null;
                 using (var ms = new MemoryStream(raw))
                 using (var gz = new GZipStream(ms, CompressionMode.Decompress))
-                using (var out2 = new MemoryStream())
+                using (var unpacked = new MemoryStream())
                 {
                     var buf = new byte[65536]; int n;
                     while ((n = gz.Read(buf, 0, buf.Length)) > 0)
                     {
-                        out2.Write(buf, 0, n);
-                        if (out2.Length > 64L * 1024 * 1024) return null;
+                        unpacked.Write(buf, 0, n);
+                        if (unpacked.Length > 64L * 1024 * 1024) return null;
                     }
-                    string s = Encoding.UTF8.GetString(out2.ToArray());
+                    string s = Encoding.UTF8.GetString(unpacked.ToArray());
                     // A leading U+FEFF byte-order mark is dropped before the '{' test, so a
                     // BOM-prefixed manifest is still accepted.
                     if (s.Length > 0 && s[0] == '\uFEFF') s = s.Substring(1);
                     if (s.TrimStart().Length == 0 || s.TrimStart()[0] != '{') return null;
-                    Log.Info("manifest taken packed: " + raw.Length + " B -> " + out2.Length + " B");
+                    Log.Info("manifest taken packed: " + raw.Length + " B -> " + unpacked.Length + " B");
                     return s;
                 }
             }
@@ -318,7 +318,7 @@ namespace MuLauncher.Core
                     hashed += f.Size;
                     continue;
                 }
-                local = PathEx.L(local);
+                local = PathEx.LongPath(local);
                 var fi = new FileInfo(local);
                 bool needDownload;
                 // A size mismatch is decided without hashing, and an optional file that already
@@ -466,7 +466,7 @@ namespace MuLauncher.Core
                     Log.Warn("путь вне папки клиента, не удаляем: " + rel);
                     continue;
                 }
-                string ext = PathEx.L(local);
+                string ext = PathEx.LongPath(local);
                 try
                 {
                     // Skipping paths that pass through a reparse-point folder keeps a deletion
@@ -538,7 +538,7 @@ namespace MuLauncher.Core
                     cached = false;
                     try
                     {
-                        string ext = PathEx.L(full);
+                        string ext = PathEx.LongPath(full);
                         if (Directory.Exists(ext))
                             cached = (File.GetAttributes(ext) & FileAttributes.ReparsePoint) != 0;
                     }
@@ -569,7 +569,7 @@ namespace MuLauncher.Core
                     catch { break; }
                     // The length test means the client root itself is never deleted.
                     if (full.Length <= root.Length || !full.StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) break;
-                    string ext = PathEx.L(full);
+                    string ext = PathEx.LongPath(full);
                     // A folder that is already gone does not stop the walk, so its parents can
                     // still be pruned.
                     if (!Directory.Exists(ext)) { dir = System.IO.Path.GetDirectoryName(full); continue; }
@@ -605,7 +605,7 @@ namespace MuLauncher.Core
         {
             // во временную папку, а не в файл игры
             string tmpName = Hashing.BytesSha256(Encoding.UTF8.GetBytes(f.Path)).Substring(0, 16) + ".dl";
-            string tmp = PathEx.L(Path.Combine(tmpDir, tmpName));
+            string tmp = PathEx.LongPath(Path.Combine(tmpDir, tmpName));
 
             // Если скачанное не подошло — один раз чистим временные файлы и пробуем заново,
             // и только потом выдаём сбой.
@@ -635,7 +635,7 @@ namespace MuLauncher.Core
             string target = ClientPath(f.Path);
             if (target == null)
                 throw new IOException("путь вне папки клиента: " + f.Path);
-            string local = PathEx.L(target);
+            string local = PathEx.LongPath(target);
             var urls = new List<string> { m.UrlFor(f) };
             if (_cfg.Mirrors.Count > 0)
             {
@@ -720,9 +720,9 @@ namespace MuLauncher.Core
                 var di = new DriveInfo(root);
                 // For example, a 1 GB plan needs 2 GB plus 200 MB: the download, its unpacked
                 // copy, and a margin.
-                long need2 = need * 2 + 200L * 1024 * 1024; // с запасом под tmp и распаковку
-                if (di.AvailableFreeSpace < need2)
-                    throw new IOException(Lang.T("no_space", root, Fmt.Size(need2), Fmt.Size(di.AvailableFreeSpace)));
+                long withMargin = need * 2 + 200L * 1024 * 1024; // с запасом под tmp и распаковку
+                if (di.AvailableFreeSpace < withMargin)
+                    throw new IOException(Lang.T("no_space", root, Fmt.Size(withMargin), Fmt.Size(di.AvailableFreeSpace)));
             }
             catch (IOException) { throw; }
             catch { /* нет такой проверки — пренебрегаем */ }

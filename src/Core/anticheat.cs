@@ -74,7 +74,7 @@ namespace MuLauncher.Core
                 ct.ThrowIfCancellationRequested();
                 // Manifest paths use '/' and are converted to the platform separator before
                 // joining.
-                string full = PathEx.L(Path.Combine(cfg.ClientDir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
+                string full = PathEx.LongPath(Path.Combine(cfg.ClientDir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
                 // Cancellation propagates. Any other failure, such as a locked or unreadable file,
                 // is only logged, and that file adds no problem.
                 try
@@ -156,7 +156,7 @@ namespace MuLauncher.Core
                 ct.ThrowIfCancellationRequested();
                 if (managed.Contains(f.Path)) continue;       // the manifest updates it
 
-                string full = PathEx.L(Path.Combine(cfg.ClientDir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
+                string full = PathEx.LongPath(Path.Combine(cfg.ClientDir, f.Path.Replace('/', Path.DirectorySeparatorChar)));
                 try
                 {
                     if (!File.Exists(full)) { probs.Add(new CheatProblem { Type = CheatProblem.Kind.ModifiedFile, What = f.Path, Details = Lang.T("ac_missing") }); continue; }

@@ -373,10 +373,10 @@ namespace MuLauncher.UI
 
             // справа кнопка «Запустить» / «Показать» и шестерёнка
             var btn = _buttons[i];
-            bool hb2 = i == _hoverButton;
+            bool buttonHot = i == _hoverButton;
             Theme.FillRound(g, btn, 4, running
-                ? (hb2 ? Color.FromArgb(70, 130, 220) : Color.FromArgb(56, 110, 196))
-                : (hb2 ? _cfg.ColAccentHover : _cfg.ColAccent));
+                ? (buttonHot ? Color.FromArgb(70, 130, 220) : Color.FromArgb(56, 110, 196))
+                : (buttonHot ? _cfg.ColAccentHover : _cfg.ColAccent));
             Theme.Text(g, Lang.T(running ? "slot_show" : "slot_start"), Theme.F9,
                 running ? Color.White : Color.FromArgb(48, 38, 6),
                 new RectangleF(btn.X, btn.Y + 4, btn.Width, 16), StringAlignment.Center, StringAlignment.Center, false);

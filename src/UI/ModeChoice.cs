@@ -291,8 +291,8 @@ namespace MuLauncher.UI
                     // button and border are drawn after it is restored.
                     Region saved = g.Clip;
                     g.SetClip(cp);
-                    using (var base_ = new SolidBrush(Color.FromArgb(27, 23, 25)))
-                        g.FillRectangle(base_, r);
+                    using (var fill = new SolidBrush(Color.FromArgb(27, 23, 25)))
+                        g.FillRectangle(fill, r);
                     if (art != null) ArtPanel.DrawCover(g, art, r);
                     if (!on)  // невыбранная — приглушена
                         using (var dim = new SolidBrush(Color.FromArgb(120, 10, 8, 12)))
@@ -340,9 +340,9 @@ namespace MuLauncher.UI
                 {
                     SizeF sz = g.MeasureString(Lang.T("mode_last"), Theme.F9);
                     // Text width plus 8 px padding on each side.
-                    Rectangle b2 = new Rectangle(r.X + 10, r.Y + 10, (int)sz.Width + 16, 22);
-                    Theme.FillRound(g, b2, 3, Color.FromArgb(210, 14, 12, 15));
-                    Theme.Text(g, Lang.T("mode_last"), Theme.F9, Gold, b2,
+                    Rectangle badge = new Rectangle(r.X + 10, r.Y + 10, (int)sz.Width + 16, 22);
+                    Theme.FillRound(g, badge, 3, Color.FromArgb(210, 14, 12, 15));
+                    Theme.Text(g, Lang.T("mode_last"), Theme.F9, Gold, badge,
                                StringAlignment.Center, StringAlignment.Center);
                 }
 
