@@ -13,7 +13,7 @@ namespace MuLauncher
             MuLauncher.Core.Notify.Alert = (title, text) => System.Windows.Forms.MessageBox.Show(text, title, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
             // Self-update mode runs before any UI setup or mutex. args[1] is passed on, and an
             // unparsable args[2] gives pid 0.
-            if (args.Length >= 3 && args[0] == "--apply-self-update")
+            if (args.Length >= 3 && args[0] == MuLauncher.Core.SelfUpdate.ApplyArg)
             {
                 int pid; int.TryParse(args[2], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out pid);
                 MuLauncher.Core.SelfUpdate.ApplyAndExit(args[1], pid);

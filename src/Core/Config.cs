@@ -1227,8 +1227,8 @@ namespace MuLauncher.Core
         private static readonly ServerEntry[] DefaultServers = new[]
         {
             // "Mode" multi gets the multi-client grid, the rest one client.
-            new ServerEntry { Name = "Multi",  Host = "203.0.113.10", Port = 44404, Args = "", Mode = "multi" },
-            new ServerEntry { Name = "Original",   Host = "203.0.113.10", Port = 44404, Args = "" },
+            new ServerEntry { Name = "Multi",  Host = FallbackServerHost, Port = FallbackServerPort, Args = "", Mode = "multi" },
+            new ServerEntry { Name = "Original",   Host = FallbackServerHost, Port = FallbackServerPort, Args = "" },
         };
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace MuLauncher.Core
 
         static Downloader()
         {
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             ServicePointManager.DefaultConnectionLimit = 32;
             ServicePointManager.Expect100Continue = false;

@@ -186,8 +186,8 @@ namespace MuLauncher.Core
                         // The count field is two bytes, little-endian, capped at 65535: 300 goes
                         // out as 0x2C, 0x01.
                         int n = games > 0xFFFF ? 0xFFFF : games;
-                        plain[56] = (byte)(n & 0xFF);
-                        plain[57] = (byte)((n >> 8) & 0xFF);
+                        plain[HwidSize + LauncherSize] = (byte)(n & 0xFF);
+                        plain[HwidSize + LauncherSize + 1] = (byte)((n >> 8) & 0xFF);
 
                         // The HMAC covers the nonce followed by the payload. The nonce itself is
                         // not resent; only the payload and signature go out.

@@ -82,7 +82,7 @@ namespace MuLauncher.Core
                 MakeExecutable(next);
 
                 string target = CurrentExe;
-                string args = "--apply-self-update \"" + target + "\" " + Process.GetCurrentProcess().Id;
+                string args = ApplyArg + " \"" + target + "\" " + Process.GetCurrentProcess().Id;
                 ProcessStartInfo psi = new ProcessStartInfo(next, args);
                 psi.WorkingDirectory = dir;
                 psi.UseShellExecute = ByShell;

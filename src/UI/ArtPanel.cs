@@ -47,9 +47,9 @@ namespace MuLauncher.UI
             // Must match the text layout in OnPaint: title top plus 86 for ArtText plus 60. At
             // Height 600: max(46, 84) + 146 = 230. The block top is then 512, so it is shown.
             int topMin = Math.Max(46, (int)(Height * 0.14)) + 86 + 60;  // низ текста
-            int y = Height - 68 - 20;
+            int y = Height - RadioBlock.H - 20;
             // An empty rectangle hides the block.
-            _radio.Place(w >= 220 && y > topMin ? new Rectangle(38, y, w, 68) : Rectangle.Empty);
+            _radio.Place(w >= 220 && y > topMin ? new Rectangle(38, y, w, RadioBlock.H) : Rectangle.Empty);
         }
 
         protected override void Dispose(bool disposing)

@@ -154,7 +154,7 @@ namespace MuLauncher.UI
             int blockH = 42;
             // часы стоят над баннером, только если слоты минимальной высоты всё равно помещаются
             bool showClock = _bannerRect.Top - top - 10 - blockH >= n * (RowHMin + RowGap);
-            _clockRect = showClock ? new Rectangle(0, _bannerRect.Top - 36 - 6, Width, 36) : Rectangle.Empty;
+            _clockRect = showClock ? new Rectangle(0, _bannerRect.Top - ServerClockView.Height - 6, Width, ServerClockView.Height) : Rectangle.Empty;
 
             int radioFree = showClock ? _clockRect.Top : _bannerRect.Top;
             // The radio needs 68 px plus an 8 px gap. Like the clocks, it is shown only if every
@@ -163,34 +163,34 @@ namespace MuLauncher.UI
             bool showRadio = _radioBlock != null && radioFree - top - 10 - 76 >= n * (RowHMin + RowGap);
             if (showRadio)
             {
-                _radioBlock.Place(new Rectangle(8, radioFree - 68 - 8, Width - 16, 68));
+                _radioBlock.Place(new Rectangle(8, radioFree - RadioBlock.H - 8, Width - 16, RadioBlock.H));
                 // From here the rows must end above the radio.
                 radioFree = _radioBlock.Bounds.Top;
             }
             else if (_radioBlock != null) _radioBlock.Place(Rectangle.Empty);
 
             int avail = radioFree - top - 10;
-            int winH = RowHMax;
+            int rowH = RowHMax;
             // Rows shrink to fit but never below RowHMin. Example: avail 300 and n 6 give 6 × 52 =
-            // 312 > 300, so winH = max(34, 50 − 6) = 44.
-            if (n * (winH + RowGap) > avail)
-                winH = Math.Max(RowHMin, avail / n - RowGap);
+            // 312 > 300, so rowH = max(34, 50 − 6) = 44.
+            if (n * (rowH + RowGap) > avail)
+                rowH = Math.Max(RowHMin, avail / n - RowGap);
 
             // слоты, которые не помещаются над радио, часами и баннером, не показываются
-            int fit = Math.Max(1, avail / (winH + RowGap));
+            int fit = Math.Max(1, avail / (rowH + RowGap));
             // Rows that don't fit at the final height are dropped, but one row is always kept.
-            // Example: avail 200 and n 8 give winH 34 and fit 200 / 40 = 5, so slots 6 to 8 are
+            // Example: avail 200 and n 8 give rowH 34 and fit 200 / 40 = 5, so slots 6 to 8 are
             // neither shown nor clickable.
             if (n > fit) n = fit;
             for (int i = 0; i < n; i++)
             {
-                var row = new Rectangle(8, top, Width - 16, winH);
+                var row = new Rectangle(8, top, Width - 16, rowH);
                 _rows.Add(row);
                 // The 18 px gear and the 24 px button are centred vertically. The button ends 30
                 // px from the row's right edge to leave room for the gear.
-                _gears.Add(new Rectangle(row.Right - 26, row.Y + (winH - 18) / 2, 18, 18));
-                _buttons.Add(new Rectangle(row.Right - 92, row.Y + (winH - 24) / 2, 62, 24));
-                top += winH + RowGap;
+                _gears.Add(new Rectangle(row.Right - 26, row.Y + (rowH - 18) / 2, 18, 18));
+                _buttons.Add(new Rectangle(row.Right - 92, row.Y + (rowH - 24) / 2, 62, 24));
+                top += rowH + RowGap;
             }
         }
 

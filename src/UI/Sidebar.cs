@@ -20,7 +20,7 @@ namespace MuLauncher.UI
         private Rectangle _discordRect;
         private Rectangle _enterRect;
         // height of the live "server time" block above the Discord banner
-        private const int ClockH = 36;
+        private const int ClockH = ServerClockView.Height;
 
         private Rectangle _clockRect;
         private System.Windows.Forms.Timer _clockTimer;

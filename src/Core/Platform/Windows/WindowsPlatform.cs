@@ -68,7 +68,7 @@ namespace MuLauncher.Core.Platform.Windows
         /// <summary>
         /// This argument tells a restarted launcher to finish replacing its executable.
         /// </summary>
-        public string ApplyArg { get { return "--apply-self-update"; } }
+        public string ApplyArg { get { return SelfUpdate.ApplyArg; } }
         public string CurrentExe { get { return SelfUpdate.CurrentExe; } }
         public bool IsUpdateAvailable(MuLauncher.Core.Manifest m) { return SelfUpdate.IsUpdateAvailable(m); }
         public bool DownloadAndRestart(MuLauncher.Core.Config cfg, MuLauncher.Core.Manifest m, Action<string> status, CancellationToken ct)
