@@ -477,12 +477,12 @@ namespace MuLauncher.Core
             // then the developer override file.
             cfg.Ini = Ini.Parse("");
             // Needs ResourceDir, which is set just above.
-            Config.ApplyLiveIni(cfg);
-            var dev = Config.LoadDevIni();
+            ApplyLiveIni(cfg);
+            var dev = LoadDevIni();
             // Only the EditableSections are merged, so the override file cannot reach [Update] or
             // [Launcher].
             if (dev != null)
-                cfg.Ini.MergeSections(dev, Config.EditableSections);
+                cfg.Ini.MergeSections(dev, EditableSections);
             // live.ini cannot set this key. A relative value resolves against the exe folder, not
             // the current directory. The default "." is the exe folder itself.
             string cdir = cfg.Ini.Get("Launcher", "ClientDir", ".");
@@ -1043,7 +1043,7 @@ namespace MuLauncher.Core
             }
             return b.ToString();
         }
-        private static System.Collections.Generic.List<string> SplitList(string s)
+        private static List<string> SplitList(string s)
         {
             // Comma or semicolon separated, trimmed, with empty entries dropped. For example, "a,
             // ;b" gives [a, b].
@@ -1106,7 +1106,7 @@ namespace MuLauncher.Core
         public string          MultiMaxResolution = "1600x900";
 
         public string          ManifestUrl = "";
-        public System.Collections.Generic.List<string> Mirrors = new System.Collections.Generic.List<string>();
+        public List<string> Mirrors = new List<string>();
         public int             Threads = 16;
         public bool            CheckOnStart = true;
         public bool            AutoDownload = true;
@@ -1155,8 +1155,8 @@ namespace MuLauncher.Core
         // AntiCheat
         public bool   AntiCheatEnabled = true;
         public bool   VerifyBeforeLaunch = true;
-        public System.Collections.Generic.List<string> BlockProcesses = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> WarnProcesses  = new System.Collections.Generic.List<string>();
+        public List<string> BlockProcesses = new List<string>();
+        public List<string> WarnProcesses  = new List<string>();
         public bool   Watch = true;
         public int    WatchIntervalSec = 7;
         public int    WatchFileIntervalSec = 120;
@@ -1185,23 +1185,23 @@ namespace MuLauncher.Core
         // Radio Record station prefixes offered, in this order; empty offers every station.
         public string RadioStations = "";
 
-        public System.Collections.Generic.List<NavItem> Nav = new System.Collections.Generic.List<NavItem>();
-        public System.Collections.Generic.List<ServerEntry> Servers = new System.Collections.Generic.List<ServerEntry>();
+        public List<NavItem> Nav = new List<NavItem>();
+        public List<ServerEntry> Servers = new List<ServerEntry>();
 
         // resolutions offered - the built-in list, or the client's own from ResolutionsFile
-        public System.Collections.Generic.List<string> Resolutions = new System.Collections.Generic.List<string>();
+        public List<string> Resolutions = new List<string>();
         /// <summary>
         /// Relative to the client folder, with '/' separators.
         /// </summary>
         public string ResolutionsFile = "Data/Resolutions.xml";
         // the subset of Resolutions (same WIDTHxHEIGHT form) the launcher offers as launch
         // resolutions; empty means no restriction.
-        public System.Collections.Generic.List<string> ResolutionsAllowed = new System.Collections.Generic.List<string>();
+        public List<string> ResolutionsAllowed = new List<string>();
         // the client's default resolution from its resolutions file, when it names one
         public string ClientDefaultResolution = "";
-        public System.Collections.Generic.List<string> Languages = new System.Collections.Generic.List<string>();
+        public List<string> Languages = new List<string>();
         // Languages of the game client (cfg key `Language` = the name below); the selection is saved per account.
-        public System.Collections.Generic.List<ClientLang> ClientLanguages = new System.Collections.Generic.List<ClientLang>();
+        public List<ClientLang> ClientLanguages = new List<ClientLang>();
 
         /// <summary>
         /// Also the fallback for UserLang when user.ini has no language.

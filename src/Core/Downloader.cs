@@ -50,8 +50,8 @@ namespace MuLauncher.Core
             if (errors != SslPolicyErrors.RemoteCertificateChainErrors) return false;
             HttpWebRequest req = sender as HttpWebRequest;
             string host = req != null ? req.Address.Host : null;
-            if (host == null || System.Array.IndexOf(SignedContentHosts, host.ToLowerInvariant()) < 0) return false;
-            if (System.Threading.Interlocked.Exchange(ref untrustedLogged, 1) == 0)
+            if (host == null || Array.IndexOf(SignedContentHosts, host.ToLowerInvariant()) < 0) return false;
+            if (Interlocked.Exchange(ref untrustedLogged, 1) == 0)
             {
                 string why = "";
                 if (chain != null)
@@ -192,7 +192,7 @@ namespace MuLauncher.Core
         {
             dest = PathEx.LongPath(dest);
             string part = dest + ".part";
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dest));
+            Directory.CreateDirectory(Path.GetDirectoryName(dest));
             Exception last = null;
             bool declined = false;
             for (int attempt = 0; attempt <= Retries; attempt++)
@@ -202,8 +202,8 @@ namespace MuLauncher.Core
                     ct.ThrowIfCancellationRequested();
                     try
                     {
-                        long resume = System.IO.File.Exists(part) ? new System.IO.FileInfo(part).Length : 0;
-                        if (expectedSize > 0 && resume > expectedSize) { System.IO.File.Delete(part); resume = 0; }
+                        long resume = File.Exists(part) ? new FileInfo(part).Length : 0;
+                        if (expectedSize > 0 && resume > expectedSize) { File.Delete(part); resume = 0; }
                         // .part уже докачан целиком — запрос не нужен
                         if (expectedSize > 0 && resume == expectedSize)
                         {
@@ -213,22 +213,22 @@ namespace MuLauncher.Core
                         if (DohFallback.Covers(HostOf(url)) && DohFallback.Active)
                         {
                             // запасной путь качает файл заново, без докачки
-                            if (System.IO.File.Exists(part)) System.IO.File.Delete(part);
+                            if (File.Exists(part)) File.Delete(part);
                             DohFallback.Result r;
-                            using (System.IO.FileStream fs = new System.IO.FileStream(part, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None, 65536))
+                            using (FileStream fs = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, 65536))
                             {
                                 r = DohFallback.Get(url, 0, fs, onChunk, ct, TimeoutMs, UserAgent);
                             }
                             if (r.Status == HttpStatusCode.NotFound || r.Status == HttpStatusCode.Forbidden)
                             {
                                 declined = true;
-                                try { System.IO.File.Delete(part); } catch { }
+                                try { File.Delete(part); } catch { }
                                 last = new WebException("the server answered " + (int)r.Status, WebExceptionStatus.ProtocolError);
                                 Log.Warn("download " + url + " (direct): " + (int)r.Status);
                                 continue;                         // следующее зеркало — если оно есть
                             }
                             if ((int)r.Status < 200 || (int)r.Status >= 300)
-                                throw new System.IO.IOException("the server answered " + (int)r.Status);
+                                throw new IOException("the server answered " + (int)r.Status);
                         }
                         else
                         {
@@ -242,9 +242,9 @@ namespace MuLauncher.Core
                                 if (wantRange && !partial) resume = 0; // сервер не понял Range - начни сначала
 
                                 using (Stream s = resp.GetResponseStream())
-                                using (var fs = new System.IO.FileStream(part,
-                                    resume > 0 ? System.IO.FileMode.Append : System.IO.FileMode.Create,
-                                    System.IO.FileAccess.Write, System.IO.FileShare.None, 65536))
+                                using (var fs = new FileStream(part,
+                                    resume > 0 ? FileMode.Append : FileMode.Create,
+                                    FileAccess.Write, FileShare.None, 65536))
                                 {
                                     byte[] buf = new byte[65536];
                                     int n;
@@ -258,9 +258,9 @@ namespace MuLauncher.Core
                             }
                         }
 
-                        long actual = new System.IO.FileInfo(part).Length;
+                        long actual = new FileInfo(part).Length;
                         if (expectedSize > 0 && actual != expectedSize)
-                            throw new System.IO.IOException(
+                            throw new IOException(
                                 "размер не совпал: ожидалось " + expectedSize + ", получено " + actual);
 
                         ReplaceFile(part, dest);
@@ -280,7 +280,7 @@ namespace MuLauncher.Core
                         if (hr != null && (hr.StatusCode == HttpStatusCode.NotFound || hr.StatusCode == HttpStatusCode.Forbidden))
                         {
                             declined = true;
-                            try { if (System.IO.File.Exists(part)) System.IO.File.Delete(part); } catch { }
+                            try { if (File.Exists(part)) File.Delete(part); } catch { }
                         }
                         else
                             declined = false;
@@ -290,8 +290,8 @@ namespace MuLauncher.Core
                     Thread.Sleep(600 * (attempt + 1));
             }
             if (declined)
-                throw new System.IO.FileNotFoundException("файла нет на сервере обновлений (его забыли залить)", last);
-            throw new System.IO.IOException("не удалось скачать " + (urls.Count > 0 ? urls[0] : "?"), last);
+                throw new FileNotFoundException("файла нет на сервере обновлений (его забыли залить)", last);
+            throw new IOException("не удалось скачать " + (urls.Count > 0 ? urls[0] : "?"), last);
         }
 
 
@@ -305,18 +305,18 @@ namespace MuLauncher.Core
             {
                 try
                 {
-                    if (System.IO.File.Exists(dest))
+                    if (File.Exists(dest))
                     {
-                        try { System.IO.File.SetAttributes(dest, System.IO.FileAttributes.Normal); } catch { }
-                        System.IO.File.Delete(dest);
+                        try { File.SetAttributes(dest, FileAttributes.Normal); } catch { }
+                        File.Delete(dest);
                     }
-                    System.IO.File.Move(src, dest);
+                    File.Move(src, dest);
                     return;
                 }
-                catch (System.IO.IOException) when (i < 7) { Thread.Sleep(250); }
-                catch (System.UnauthorizedAccessException) when (i < 7) { Thread.Sleep(250); }
+                catch (IOException) when (i < 7) { Thread.Sleep(250); }
+                catch (UnauthorizedAccessException) when (i < 7) { Thread.Sleep(250); }
             }
-            throw new System.IO.IOException("файл занят другим процессом: " + dest);
+            throw new IOException("файл занят другим процессом: " + dest);
         }
     }
 }

@@ -167,7 +167,7 @@ namespace MuLauncher.Core
                 int frameless = s & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
                 if ((s & (WS_CAPTION | WS_THICKFRAME)) != 0) { SetWindowLong(w, GWL_STYLE, frameless); frame = true; }
 
-                if (_owner != IntPtr.Zero && (IntPtr)GetWindowLongPtr(w, GWLP_HWNDPARENT) != _owner)
+                if (_owner != IntPtr.Zero && GetWindowLongPtr(w, GWLP_HWNDPARENT) != _owner)
                 { SetWindowLongPtr(w, GWLP_HWNDPARENT, _owner); frame = true; }
 
                 RECT r;
@@ -213,12 +213,10 @@ namespace MuLauncher.Core
                 // Сначала прячем, потом перестраиваем стиль.
                 ShowWindow(w, SW_HIDE);
 
-                int style = e.OldStyle;
-                int frameless = style & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
+                int frameless = e.OldStyle & ~(WS_CAPTION | WS_THICKFRAME | WS_MINIMIZEBOX | WS_MAXIMIZEBOX | WS_SYSMENU);
                 SetWindowLong(w, GWL_STYLE, frameless);
 
-                int ex = e.OldExStyle;
-                int offTaskbar = (ex & ~WS_EX_APPWINDOW) | WS_EX_TOOLWINDOW;
+                int offTaskbar = (e.OldExStyle & ~WS_EX_APPWINDOW) | WS_EX_TOOLWINDOW;
                 SetWindowLong(w, GWL_EXSTYLE, offTaskbar);
 
                 SetWindowLongPtr(w, GWLP_HWNDPARENT, owner);

@@ -352,7 +352,7 @@ namespace MuLauncher.Core
                 }
                 // The body is never read. A non-success status makes GetResponse throw, which
                 // counts as a failure.
-                using ((HttpWebResponse)req.GetResponse())
+                using (req.GetResponse())
                 {
                 }
                 // Cleared after a success, so the next failure is logged even if its text is the

@@ -456,7 +456,7 @@ namespace MuLauncher.Core
             // удаление старого
             var removedDirs = new List<string>();
             string root = null;
-            try { root = System.IO.Path.GetFullPath(_cfg.ClientDir).TrimEnd(System.IO.Path.DirectorySeparatorChar); } catch { root = null; }
+            try { root = Path.GetFullPath(_cfg.ClientDir).TrimEnd(Path.DirectorySeparatorChar); } catch { root = null; }
             var linkCache = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             foreach (var rel in plan.Delete)
             {
@@ -471,7 +471,7 @@ namespace MuLauncher.Core
                 {
                     // Skipping paths that pass through a reparse-point folder keeps a deletion
                     // from following a junction out of the client folder.
-                    if (root != null && UnderLink(System.IO.Path.GetDirectoryName(local), root, linkCache))
+                    if (root != null && UnderLink(Path.GetDirectoryName(local), root, linkCache))
                     {
                         Log.Warn("не удаляем, путь идёт через ссылку: " + rel);
                         continue;
@@ -488,7 +488,7 @@ namespace MuLauncher.Core
                         File.SetAttributes(ext, FileAttributes.Normal);
                         File.Delete(ext);
                         _state.Remove(rel);
-                        removedDirs.Add(System.IO.Path.GetDirectoryName(local));
+                        removedDirs.Add(Path.GetDirectoryName(local));
                         Log.Info("удалён устаревший файл: " + rel);
                     }
                 }
@@ -527,10 +527,10 @@ namespace MuLauncher.Core
             while (!string.IsNullOrEmpty(d))
             {
                 string full;
-                try { full = System.IO.Path.GetFullPath(d).TrimEnd(System.IO.Path.DirectorySeparatorChar); }
+                try { full = Path.GetFullPath(d).TrimEnd(Path.DirectorySeparatorChar); }
                 catch { return false; }
                 if (full.Length <= root.Length) return false;
-                if (!full.StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
+                if (!full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return false;
 
                 bool cached;
                 if (!cache.TryGetValue(full, out cached))
@@ -546,7 +546,7 @@ namespace MuLauncher.Core
                     cache[full] = cached;
                 }
                 if (cached) return true;
-                d = System.IO.Path.GetDirectoryName(full);
+                d = Path.GetDirectoryName(full);
             }
             return false;
         }
@@ -557,7 +557,7 @@ namespace MuLauncher.Core
         private void PruneEmptyDirs(IEnumerable<string> dirs)
         {
             string root;
-            try { root = System.IO.Path.GetFullPath(_cfg.ClientDir).TrimEnd(System.IO.Path.DirectorySeparatorChar); }
+            try { root = Path.GetFullPath(_cfg.ClientDir).TrimEnd(Path.DirectorySeparatorChar); }
             catch { return; }
             foreach (var raw in dirs.Where(d => !string.IsNullOrEmpty(d)).Distinct(StringComparer.OrdinalIgnoreCase))
             {
@@ -565,23 +565,23 @@ namespace MuLauncher.Core
                 while (!string.IsNullOrEmpty(dir))
                 {
                     string full;
-                    try { full = System.IO.Path.GetFullPath(dir).TrimEnd(System.IO.Path.DirectorySeparatorChar); }
+                    try { full = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar); }
                     catch { break; }
                     // The length test means the client root itself is never deleted.
-                    if (full.Length <= root.Length || !full.StartsWith(root + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) break;
+                    if (full.Length <= root.Length || !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) break;
                     string ext = PathEx.LongPath(full);
                     // A folder that is already gone does not stop the walk, so its parents can
                     // still be pruned.
-                    if (!Directory.Exists(ext)) { dir = System.IO.Path.GetDirectoryName(full); continue; }
+                    if (!Directory.Exists(ext)) { dir = Path.GetDirectoryName(full); continue; }
                     try
                     {
                         if ((File.GetAttributes(ext) & FileAttributes.ReparsePoint) != 0) break;
                         if (Directory.EnumerateFileSystemEntries(ext).Any()) break;
                         Directory.Delete(ext, false);
-                        Log.Info("удалена опустевшая папка: " + full.Substring(root.Length).TrimStart(System.IO.Path.DirectorySeparatorChar));
+                        Log.Info("удалена опустевшая папка: " + full.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar));
                     }
                     catch (Exception e) { Log.Warn("не смог удалить папку " + full + ": " + e.Message); break; }
-                    dir = System.IO.Path.GetDirectoryName(full);
+                    dir = Path.GetDirectoryName(full);
                 }
             }
         }
@@ -716,7 +716,7 @@ namespace MuLauncher.Core
         {
             try
             {
-                string root = System.IO.Path.GetPathRoot(System.IO.Path.GetFullPath(_cfg.ClientDir));
+                string root = Path.GetPathRoot(Path.GetFullPath(_cfg.ClientDir));
                 var di = new DriveInfo(root);
                 // For example, a 1 GB plan needs 2 GB plus 200 MB: the download, its unpacked
                 // copy, and a margin.
@@ -733,7 +733,7 @@ namespace MuLauncher.Core
         {
             // Matching is by process name without extension, so any process with that name counts.
             // An error reads as not running.
-            string name = System.IO.Path.GetFileNameWithoutExtension(_cfg.GameExe);
+            string name = Path.GetFileNameWithoutExtension(_cfg.GameExe);
             try { return Process.GetProcessesByName(name).Length > 0; }
             catch { return false; }
         }

@@ -117,7 +117,7 @@ namespace MuLauncher.Core
                     // is taken over the UTF-8 bytes of the string. A mismatch skips the whole
                     // comparison rather than reporting problems.
                     if (!string.IsNullOrEmpty(m.VerifySha256) &&
-                        !Hashing.Same(Hashing.BytesSha256(System.Text.Encoding.UTF8.GetBytes(s)), m.VerifySha256))
+                        !Hashing.Same(Hashing.BytesSha256(Encoding.UTF8.GetBytes(s)), m.VerifySha256))
                     { Log.Warn("слепок клиента не прошёл проверку хэша — пропускаем сверку"); return probs; }
 
                     foreach (var item in Json.Arr(Json.Parse(s)))
@@ -339,13 +339,13 @@ namespace MuLauncher.Core
             return false;
         }
 
-        static System.Collections.Generic.HashSet<string> MemoryTrustedPublishers(Config cfg)
+        static HashSet<string> MemoryTrustedPublishers(Config cfg)
         {
             // A missing or unreadable file gives an empty set. That set is cached too, so a file
             // created later is not read until DataDir changes.
             string f = Path.Combine(cfg.DataDir, "ac-mem-publishers.txt");
             if (_memPubs != null && _memPubsFrom == f) return _memPubs;
-            var set = new System.Collections.Generic.HashSet<string>();
+            var set = new HashSet<string>();
             try
             {
                 if (File.Exists(f))
@@ -362,11 +362,11 @@ namespace MuLauncher.Core
             return set;
         }
 
-        static System.Collections.Generic.HashSet<string> MemoryAllowList(Config cfg)
+        static HashSet<string> MemoryAllowList(Config cfg)
         {
             string f = Path.Combine(cfg.DataDir, "ac-mem-allow.txt");
             if (_memAllow != null && _memAllowFrom == f) return _memAllow;
-            var set = new System.Collections.Generic.HashSet<string>();
+            var set = new HashSet<string>();
             try
             {
                 if (File.Exists(f))

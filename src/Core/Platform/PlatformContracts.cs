@@ -7,7 +7,7 @@ namespace MuLauncher.Core.Platform
     public sealed class ProcessOpener
     {
         /// <summary>
-        /// These fields are filled by WindowsAntiCheat.FindOpeners from the memory scan result.
+        /// These fields are filled by MemoryScan.FindOpeners for each program it finds.
         /// </summary>
         public int Pid;
         public string Name = "";

@@ -82,25 +82,11 @@ namespace MuLauncher.Core.Platform.Windows
         public bool Supported { get { return true; } }
 
         /// <summary>
-        /// The scan result is copied into the contract type. A null scan result yields an empty
-        /// list, never null.
+        /// The scan gives the contract type itself, and an empty list on any failure, never null.
         /// </summary>
         public IReadOnlyList<ProcessOpener> FindOpeners(ICollection<int> gamePids, HashSet<string> allowNames)
         {
-            var list = MemoryScan.FindOpeners(gamePids, allowNames);
-            var res = new List<ProcessOpener>(list != null ? list.Count : 0);
-            if (list != null)
-                foreach (var w in list)
-                    res.Add(new ProcessOpener
-                    {
-                        Pid = w.Pid,
-                        Name = w.Name,
-                        Path = w.Path,
-                        CanWrite = w.CanWrite,
-                        ValidlySigned = w.ValidlySigned,
-                        Publisher = w.Publisher
-                    });
-            return res;
+            return MemoryScan.FindOpeners(gamePids, allowNames);
         }
     }
 }
