@@ -260,10 +260,6 @@ namespace MuLauncher.UI
             if (_menu != null) { _menu.Dispose(); _menu = null; }
         }
     }
-}
-
-namespace MuLauncher.UI
-{
 
     // Серверное время — общий вид для полос времени.
     internal static class ServerClockView
